@@ -1,0 +1,10 @@
+namespace ImageClasses
+{
+    public enum BoundaryType
+    {
+        zero,
+        reflected,
+        periodic,
+        continued
+    }
+}
