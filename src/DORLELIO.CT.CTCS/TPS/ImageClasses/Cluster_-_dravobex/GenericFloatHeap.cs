@@ -70,7 +70,7 @@ namespace ImageClasses
 		public bool contains(T h)
 		{
 			// See if the heap contains this element to prevent any duplicated
-			if ( h.HeapPos < 0 || h.HeapPos > nn)
+			if ( h.HeapPos < 1 || h.HeapPos > nn)
 			{
 				return false;
 			}
@@ -82,7 +82,7 @@ namespace ImageClasses
 		
 		public bool decreaseSortVal(T h)
 		{			
-			if ( h.HeapPos < 0 || h.HeapPos > nn)
+			if ( h.HeapPos < 1 || h.HeapPos > nn)
 			{
 				return false;
 			}
@@ -94,7 +94,7 @@ namespace ImageClasses
 		}
 		public bool increaseSortVal(T h)
 		{			
-			if ( h.HeapPos < 0 || h.HeapPos > nn)
+			if ( h.HeapPos < 1 || h.HeapPos > nn)
 			{
 				return false;
 			}
@@ -118,7 +118,7 @@ namespace ImageClasses
 		}
 		public bool changeSortVal(T h)
 		{
-			if ( h.HeapPos < 0 || h.HeapPos > nn)
+			if ( h.HeapPos < 1 || h.HeapPos > nn)
 			{
 				return false;
 			}
@@ -132,7 +132,7 @@ namespace ImageClasses
 		
 		public bool delete(T h)
 		{
-			if ( h.HeapPos < 0 || h.HeapPos > nn)
+			if ( h.HeapPos < 1 || h.HeapPos > nn)
 			{
 				return false;
 			}

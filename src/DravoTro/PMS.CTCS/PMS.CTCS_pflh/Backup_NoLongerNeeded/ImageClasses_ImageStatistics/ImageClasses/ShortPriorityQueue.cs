@@ -61,6 +61,25 @@ namespace ImageClasses
         }
 
         /// <summary>
+        /// Inserts an element, keeping the elements sorted (smallest first)
+        /// </summary>
+        public void Add(T item)
+        {
+            if (count == capacity)
+            {
+                throw new InvalidOperationException("Cannot add item, queue is full.");
+            }
+            int n = count;
+            while (n > 0 && data[n - 1].CompareTo(item) > 0)
+            {
+                data[n] = data[n - 1];
+                n--;
+            }
+            data[n] = item;
+            count++;
+        }
+
+        /// <summary>
         /// Removes the top element and returns it
         /// </summary>
         public T Remove()
