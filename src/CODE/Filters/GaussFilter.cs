@@ -164,7 +164,7 @@ namespace ImageClasses.Filters
 						smoothIm[z, y, x] = (ushort)Math.Max(0.0, Math.Round(orgY[x]));
 				}
 			}
-			else if (image.boundaryMode == BoundaryType.zeros)
+			else if (image.boundaryMode == BoundaryType.zero)
 			{
 				for (int y = 0; y < image.NrOfVoxelsY; y++)
 				{
@@ -266,7 +266,7 @@ namespace ImageClasses.Filters
 						smoothIm[z, y, x] = orgY[x];
 				}
 			}
-			else if (image.boundaryMode == BoundaryType.zeros)
+			else if (image.boundaryMode == BoundaryType.zero)
 			{
 				for (int y = 0; y < image.NrOfVoxelsY; y++)
 				{
@@ -370,7 +370,7 @@ namespace ImageClasses.Filters
 						smoothIm[z, y, x] = (ushort)Math.Max(0.0, Math.Round(orgX[y]));
 				}
 			}
-			else if (image.boundaryMode == BoundaryType.zeros)
+			else if (image.boundaryMode == BoundaryType.zero)
 			{
 				for (int x = 0; x < image.NrOfVoxelsX; x++)
 				{
@@ -472,7 +472,7 @@ namespace ImageClasses.Filters
 						smoothIm[z, y, x] = orgX[y];
 				}
 			}
-			else if (image.boundaryMode == BoundaryType.zeros)
+			else if (image.boundaryMode == BoundaryType.zero)
 			{
 				for (int x = 0; x < image.NrOfVoxelsX; x++)
 				{
@@ -582,7 +582,7 @@ namespace ImageClasses.Filters
 					}
 				}
 			}
-			else if (image.boundaryMode == BoundaryType.zeros)
+			else if (image.boundaryMode == BoundaryType.zero)
 			{
 				for (int y = 0; y < image.NrOfVoxelsY; y++)
 				{

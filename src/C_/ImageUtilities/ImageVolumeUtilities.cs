@@ -1956,7 +1956,7 @@ public static partial class ImageVolumeUtilities {
         return kernel;
     }
 
-        public static void convolveSliceX_managed (int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel) {
+        public static void convolveSliceX (int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel) {
         int n = kernel.Length;
         int l = (n - 1)/2;
         
@@ -2024,7 +2024,7 @@ public static partial class ImageVolumeUtilities {
             }
         }
     }
-        public static void convolveSliceY_managed (int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel) {
+        public static void convolveSliceY (int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel) {
         int n = kernel.Length;
         int l = (n - 1)/2;
         
@@ -2092,6 +2092,61 @@ public static partial class ImageVolumeUtilities {
         }
     }
 
+    //only mask voxels are recomputed
+    public static void convolveSliceX (int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, IImageVolume8bitSlices mask, float[] kernel) {
+        int n = kernel.Length;
+        int l = (n - 1)/2;
+        
+        float[] vals = new float[image.NrOfVoxelsX];
+        bool zeroBoundary = image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero;
+        for (int y = 0; y < image.NrOfVoxelsY; y++) {
+            for (int x = 0; x < image.NrOfVoxelsX; x++) {
+                if (mask[z,y,x] != 0) {
+                    vals[x] = 0;
+                    for (int i = x -l, j = 0; i <= x + l; i++, j++) {
+                        if (i >= 0 && i< image.NrOfVoxelsX) {
+                            vals[x] += image[z,y,i] * kernel[j];
+                        } else if (!zeroBoundary) {
+                            vals[x] += image[z,y,Math.Min(image.NrOfVoxelsX-1, Math.Max(0,i))] * kernel[j];
+                        }
+                    }
+                }
+            }
+            for (int x = 0; x < image.NrOfVoxelsX; x++) {
+                if (mask[z,y,x] != 0) {
+                    smoothIm[z,y,x] = (ushort) Math.Max(0, Math.Round(vals[x]));
+                }
+            }
+        }
+    }
+    //only mask voxels are recomputed
+    public static void convolveSliceY (int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, IImageVolume8bitSlices mask, float[] kernel) {
+        int n = kernel.Length;
+        int l = (n - 1)/2;
+        
+        float[] vals = new float[image.NrOfVoxelsY];
+        bool zeroBoundary = image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero;
+        for (int x = 0; x < image.NrOfVoxelsX; x++) {
+            for (int y = 0; y < image.NrOfVoxelsY; y++) {
+                if (mask[z,y,x] != 0) {
+                    vals[y] = 0;
+                    for (int i = y -l, j = 0; i <= y + l; i++, j++) {
+                        if (i >= 0 && i< image.NrOfVoxelsY) {
+                            vals[y] += image[z,i,x] * kernel[j];
+                        } else if (!zeroBoundary) {
+                            vals[y] += image[z,Math.Min(image.NrOfVoxelsY-1, Math.Max(0,i)),x] * kernel[j];
+                        }
+                    }
+                }
+            }
+            for (int y = 0; y < image.NrOfVoxelsY; y++) {
+                if (mask[z,y,x] != 0) {
+                    smoothIm[z,y,x] = (ushort) Math.Max(0, Math.Round(vals[y]));
+                }
+            }
+        }
+    }
+
     //z direction is kernel direction
     public static void convolveZ (IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel) {
         int n = kernel.Length;
@@ -2150,6 +2205,7 @@ public static partial class ImageVolumeUtilities {
                         }
                     }
                     for (int z = 0; z < image.NrOfVoxelsZ; z++) {
+                        if (mask[z,y,x] != 0)
                         smoothIm[z,y,x] = (ushort) Math.Max(0, Math.Round(vals[z]));
                     }
                 }
@@ -2166,6 +2222,7 @@ public static partial class ImageVolumeUtilities {
                         }
                     }
                     for (int z = 0; z < image.NrOfVoxelsZ; z++) {
+                        if (mask[z,y,x] != 0)
                         smoothIm[z,y,x] = (ushort) Math.Max(0, Math.Round(vals[z]));
                     }
                 }

@@ -11,12 +11,12 @@ namespace ImageClasses.Filters
         public List<int> neighborIndexList = new List<int>();
         public List<double> neighborDistList = new List<double>();
         public List<IntPoint3D> voxelList = new List<IntPoint3D>();
-        public IntPoint3D seed = null;
+        public IntPoint3D seed;
         public bool touchesBoundary = false;
         public int mergers = 0;
         public List<int> triangles = new List<int>(), edges = new List<int>();
-        public IntPoint3D lastPoint = null;
-        public DoublePoint3D cenMM = null;
+        public IntPoint3D lastPoint;
+        public DoublePoint3D cenMM;
         public IntPoint3D bbMin, bbMax;
         public void addEdge(int iEdge)
         {

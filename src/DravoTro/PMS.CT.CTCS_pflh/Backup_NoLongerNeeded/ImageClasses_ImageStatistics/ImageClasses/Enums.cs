@@ -48,4 +48,11 @@ namespace ImageClasses
         BigEndian,
         LittleEndian
     }
+
+    public enum AxialMode
+    {
+        axial,
+        coronal,
+        sagittal
+    }
 }

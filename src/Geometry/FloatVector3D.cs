@@ -1,0 +1,10 @@
+using System;
+
+namespace Geometry
+{
+    [Serializable]
+    public struct FloatVector3D
+    {
+        public float x, y, z;
+    }
+}
