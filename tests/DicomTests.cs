@@ -6,20 +6,9 @@ using Xunit;
 
 namespace ImageClasses.Tests
 {
-    public class DicomTests : IDisposable
+    public class DicomTests : TempDirTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "dicom" + Guid.NewGuid().ToString("N"));
         static readonly double[] locations = { 15, 10, 17.5, 12.5 }; // written shuffled
-
-        public DicomTests()
-        {
-            Directory.CreateDirectory(dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         static int ctPixel(double location, int r, int c)
         {

@@ -640,9 +640,9 @@ namespace ImageClasses
                         int v0 = im.GetVoxel(i, j, k);
                         if (v0 > 0)
                         {
-                            for (int l = Math.Max(0, k - 1), l1 = 0; l <= Math.Min(k + 1, ke); l++, l1++)
-                                for (int m = Math.Max(0, j - 1), m1 = 0; m <= Math.Min(j + 1, je); m++, m1++)
-                                    for (int n = Math.Max(0, i - 1), n1 = 0; n <= Math.Min(i + 1, ie); n++, n1++)
+                            for (int l = Math.Max(0, k - 1), l1 = l - k + 1; l <= Math.Min(k + 1, ke); l++, l1++)
+                                for (int m = Math.Max(0, j - 1), m1 = m - j + 1; m <= Math.Min(j + 1, je); m++, m1++)
+                                    for (int n = Math.Max(0, i - 1), n1 = n - i + 1; n <= Math.Min(i + 1, ie); n++, n1++)
                                         v0 = Math.Min(v0, dists[n1, m1, l1] + im.GetVoxel(n, m, l));
                             im.SetVoxel(i, j, k, v0);
                         }
@@ -658,9 +658,9 @@ namespace ImageClasses
                         int v0 = im.GetVoxel(i, j, k);
                         if (v0 > 0)
                         {
-                            for (int l = Math.Max(0, k - 1), l1 = 0; l <= Math.Min(k + 1, ke); l++, l1++)
-                                for (int m = Math.Max(0, j - 1), m1 = 0; m <= Math.Min(j + 1, je); m++, m1++)
-                                    for (int n = Math.Max(0, i - 1), n1 = 0; n <= Math.Min(i + 1, ie); n++, n1++)
+                            for (int l = Math.Max(0, k - 1), l1 = l - k + 1; l <= Math.Min(k + 1, ke); l++, l1++)
+                                for (int m = Math.Max(0, j - 1), m1 = m - j + 1; m <= Math.Min(j + 1, je); m++, m1++)
+                                    for (int n = Math.Max(0, i - 1), n1 = n - i + 1; n <= Math.Min(i + 1, ie); n++, n1++)
                                         v0 = Math.Min(v0, dists[n1, m1, l1] + im.GetVoxel(n, m, l));
                             im.SetVoxel(i, j, k, v0);
                         }
@@ -862,7 +862,7 @@ namespace ImageClasses
                 {
                     for (int x = 0; x < sizeX; x++)
                     {
-                        int iValue = im.GetVoxel(x, y, z);
+                        int iValue = im.GetVoxel(x, y, sizeZ - 1 - z);
                         sliceData[iByte] = (byte)(iValue % 256);
                         sliceData[iByte + 1] = (byte)(iValue / 256);
                         iByte += 2;

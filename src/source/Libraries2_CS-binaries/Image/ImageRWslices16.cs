@@ -587,6 +587,8 @@ namespace ImageClasses
               {
                 val = b[kk + 1] * 256 + b[kk];
               }
+              if (icsHeader.Signed)
+                val = (short)val;
               if (individualSlicesHaveIndividualSlopeOffset)
               {
                 val = (int)Math.Round(val * ics_Slope + ics_Intercept);
@@ -1857,7 +1859,7 @@ namespace ImageClasses
       icsFile.WriteLine("representation\tsign\tunsigned");
       if (compress)
       {
-        icsFile.WriteLine("representation\tcompression\tcompressed");
+        icsFile.WriteLine("representation\tcompression\tgzip");
       }
       else
       {
@@ -1885,6 +1887,7 @@ namespace ImageClasses
     /// <param name="fileToCompress">The file that is replaced by its gzip compressed content under the same name</param>
     public static void CompressIdsButLeaveName(FileInfo fileToCompress)
     {
+      fileToCompress.Refresh(); // the file may have been written after this FileInfo first looked
       string originalFileName = fileToCompress.FullName;
       string temporaryFileName = originalFileName + ".tmp";
       fileToCompress.MoveTo(temporaryFileName);
@@ -2168,15 +2171,15 @@ namespace ImageClasses
             if (minVal > 0)
             {
               z1 = Math.Max(0, z - 1);
-              dz = 0;
+              dz = z1 - z + 1;
               while (z1 <= (Math.Min(z + 1, z2Index)))
               {
                 y1 = Math.Max(0, y - 1);
-                dy = 0;
+                dy = y1 - y + 1;
                 while (y1 <= (Math.Min(y + 1, y2Index)))
                 {
                   x1 = Math.Max(0, x - 1);
-                  dx = 0;
+                  dx = x1 - x + 1;
                   while (x1 <= (Math.Min(x + 1, x2Index)))
                   {
                     minVal = Math.Min(minVal, dist[dx, dy, dz] +
@@ -2205,15 +2208,15 @@ namespace ImageClasses
             if (minVal > 0)
             {
               z1 = Math.Max(0, z - 1);
-              dz = 0;
+              dz = z1 - z + 1;
               while (z1 <= (Math.Min(z + 1, z2Index)))
               {
                 y1 = Math.Max(0, y - 1);
-                dy = 0;
+                dy = y1 - y + 1;
                 while (y1 <= (Math.Min(y + 1, y2Index)))
                 {
                   x1 = Math.Max(0, x - 1);
-                  dx = 0;
+                  dx = x1 - x + 1;
                   while (x1 <= (Math.Min(x + 1, x2Index)))
                   {
                     minVal = Math.Min(minVal, dist[dx, dy, dz] +
