@@ -156,8 +156,7 @@ namespace ImageClasses
 
         public byte[] GetRGB(double xf, double yf, double zf)
         {
-            byte[] res = new byte[3];
-            return res;
+            return GetRGB(new IntPoint3D(xf, yf, zf));
         }
 
         public override void Clear()

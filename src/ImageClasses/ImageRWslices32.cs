@@ -288,7 +288,7 @@ namespace ImageClasses
 
         public bool SetVoxel(Int32 x, Int32 y, Int32 z, Int32 val)
         {
-            sliceData32[z][y, x] = (UInt16)(val);
+            sliceData32[z][y, x] = val;
             return true;
         }
 

@@ -19,9 +19,9 @@ namespace ImageClasses
 
         public ImageVec(string fileName)
         {
-            ImageRWfloat img1 = new ImageRWfloatSlices(fileName + ".x");
-            ImageRWfloat img2 = new ImageRWfloatSlices(fileName + ".y");
-            ImageRWfloat img3 = new ImageRWfloatSlices(fileName + ".z");
+            ImageRWfloat img1 = new ImageRWfloatSlices(fileName + ".x.ics");
+            ImageRWfloat img2 = new ImageRWfloatSlices(fileName + ".y.ics");
+            ImageRWfloat img3 = new ImageRWfloatSlices(fileName + ".z.ics");
 
             NrOfVoxelsX = img1.NrOfVoxelsX;
             NrOfVoxelsY = img1.NrOfVoxelsY;
@@ -119,9 +119,16 @@ namespace ImageClasses
                         grads[0,0]=vgradx.x;
                         grads[0,1]=vgradx.y;
                         grads[0,2]=vgradx.z;
+                        grads[1,0]=vgrady.x;
+                        grads[1,1]=vgrady.y;
+                        grads[1,2]=vgrady.z;
+                        grads[2,0]=vgradz.x;
+                        grads[2,1]=vgradz.y;
+                        grads[2,2]=vgradz.z;
 
                         CovarianceMatrix mat = new CovarianceMatrix(grads);
-                        mat.GetEigenvals();
+                        double[] eigenvals = mat.GetEigenvals();
+                        res[z, y, x] = new DoubleVector3D(eigenvals[0], eigenvals[1], eigenvals[2]);
                     }
                 }
             }

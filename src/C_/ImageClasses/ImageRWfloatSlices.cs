@@ -316,7 +316,7 @@ namespace ImageClasses
                 {
                     for (int cols = 0; cols < sizeX; cols++)
                     {
-                        sliceData32[h][rows,cols] = (float)readBinary.ReadUInt32();
+                        sliceData32[h][rows,cols] = readBinary.ReadSingle();
                     }
                 }
             }
@@ -357,10 +357,7 @@ namespace ImageClasses
                         for (int a = 0; a < NrOfVoxelsX; a++)
                         {
                             val = GetVoxel(a, j, i);
-                            dataBuffer[k] = (byte)(val % 256);
-                            dataBuffer[k + 1] = (byte)(val / Math.Pow(2, 8));
-                            dataBuffer[k + 2] = (byte)(val / Math.Pow(2, 16));
-                            dataBuffer[k + 3] = (byte)(val / Math.Pow(2, 32));
+                            BitConverter.GetBytes(val).CopyTo(dataBuffer, k);
                             k = k + 4;
                         }
                     }

@@ -516,6 +516,15 @@ namespace ImageClasses
                     break;
                 }
             }
+            string dataFile = fileName + ".raw";
+            tr.Close();
+            tr = fi.OpenText();
+            while ((line = tr.ReadLine()) != null)
+            {
+                words = line.Split(new Char[] { '\t', ' ' });
+                if (words[0] == "ElementDataFile" && words.Length > 2)
+                    dataFile = fi.DirectoryName + "/" + words[2];
+            }
             tr.Close();
 
             NrOfVoxelsX = dimx;
@@ -525,7 +534,7 @@ namespace ImageClasses
             this.fileName = fi.Name;
             this.fullFileName = fi.FullName;
 
-            FileInfo fid = new FileInfo(fileName + ".raw");
+            FileInfo fid = new FileInfo(dataFile);
             if (dimx < 0 || dimy < 0 || dimz < 0 || fid.Length < (long)dimx * dimy * dimz)
                 return;
 
@@ -589,7 +598,7 @@ namespace ImageClasses
                     {
                         for (int x = 0; x < dimx; x++)
                         {
-                            this.sliceData8[z][y, x] = (byte)br.ReadChar();
+                            this.sliceData8[z][y, x] = (byte)Math.Min(255, (int)br.ReadUInt16());
                         }
                     }
                 }
@@ -1054,7 +1063,7 @@ namespace ImageClasses
             sw.WriteLine("representation\tformat\tinteger");
             sw.WriteLine("representation\tsign\tunsigned");
             if (compress)
-                sw.WriteLine("representation\tcompression\tcompressed");
+                sw.WriteLine("representation\tcompression\tgzip");
             else
                 sw.WriteLine("representation\tcompression\tuncompressed");
 

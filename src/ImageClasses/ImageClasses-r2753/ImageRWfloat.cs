@@ -134,7 +134,7 @@ namespace ImageClasses
             int nrVoxX = nrVox0;
             int nrVoxY = nrVox1;
             im = new ImageRWfloatSlices(nrVox0, nrVox1, nrVox2, 1.0, 1.0, 1.0);
-            System.IO.FileInfo fid = new System.IO.FileInfo(fileName + ".ids");
+            System.IO.FileInfo fid = new System.IO.FileInfo(Path.ChangeExtension(fileName, ".ids"));
             System.IO.BinaryReader r = new System.IO.BinaryReader(fid.OpenRead());
             int nx, ny, nz;
             for (nz = 0; nz < nrVox2; nz++)
@@ -149,6 +149,10 @@ namespace ImageClasses
             }
             r.Close();
             double scaleX = 1.0, scaleY = 1.0, scaleZ = 1.0;
+            ICSHeader header = new ICSHeader(fileName);
+            im.VoxelSizeX = header.VoxelSizeX;
+            im.VoxelSizeY = header.VoxelSizeY;
+            im.VoxelSizeZ = header.VoxelSizeZ;
             return im;
         }
         public static ImageRWfloat readFloatImageSlice4Byte(string fileName, int NrOfVoxelsX, int NrOfVoxelsY)
@@ -1278,7 +1282,7 @@ namespace ImageClasses
             tw.WriteLine("filename\tunknown");
             tw.WriteLine("layout\tparameters\t4");
             tw.WriteLine("layout\torder\tbits\tx\ty\tz");
-            tw.WriteLine("layout\tsizes\t16\t" + nrVoxX.ToString()
+            tw.WriteLine("layout\tsizes\t32\t" + nrVoxX.ToString()
                 + "\t" + nrVoxY.ToString()
                 + "\t" + nrVoxZ.ToString()
                 );
