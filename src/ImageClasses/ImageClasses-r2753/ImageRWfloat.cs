@@ -1671,17 +1671,17 @@ namespace ImageClasses
             DoublePoint3D g; g.x = 0.0; g.y = 0.0; g.z = 0.0;
             if (p.x > 0 && p.x < NrOfVoxelsX - 1)
             {
-                g.x = (GetVoxel(p.x + 1, p.y, p.z) - GetVoxel(p.x - 1, p.y, p.z)) / VoxelSizeX;
+                g.x = (GetVoxel(p.x + 1, p.y, p.z) - GetVoxel(p.x - 1, p.y, p.z)) / (2.0 * VoxelSizeX);
             }
             else g.x = 0.0;
             if (p.y > 0 && p.y < NrOfVoxelsY - 1)
             {
-                g.y = (GetVoxel(p.x, p.y + 1, p.z) - GetVoxel(p.x, p.y - 1, p.z)) / VoxelSizeY;
+                g.y = (GetVoxel(p.x, p.y + 1, p.z) - GetVoxel(p.x, p.y - 1, p.z)) / (2.0 * VoxelSizeY);
             }
             else g.y = 0.0;
             if (p.z > 0 && p.z < NrOfVoxelsZ - 1)
             {
-                g.z = (GetVoxel(p.x, p.y, p.z + 1) - GetVoxel(p.x, p.y, p.z - 1)) / VoxelSizeZ;
+                g.z = (GetVoxel(p.x, p.y, p.z + 1) - GetVoxel(p.x, p.y, p.z - 1)) / (2.0 * VoxelSizeZ);
             }
             else { g.z = 0.0; }
             return g;
@@ -1691,17 +1691,17 @@ namespace ImageClasses
             DoublePoint3D g; g.x = 0.0; g.y = 0.0; g.z = 0.0;
             if (p.x > 0 && p.x < NrOfVoxelsX - 1)
             {
-                g.x = (this[p.z, p.y, p.x + 1.0f] - this[p.z, p.y, p.x - 1.0f]) / VoxelSizeX;
+                g.x = (this[p.z, p.y, p.x + 1.0f] - this[p.z, p.y, p.x - 1.0f]) / (2.0 * VoxelSizeX);
             }
             else g.x = 0.0;
             if (p.y > 0 && p.y < NrOfVoxelsY - 1)
             {
-                g.y = (this[p.z, p.y + 1.0f, p.x] - this[p.z, p.y - 1.0f, p.x]) / VoxelSizeY;
+                g.y = (this[p.z, p.y + 1.0f, p.x] - this[p.z, p.y - 1.0f, p.x]) / (2.0 * VoxelSizeY);
             }
             else g.y = 0.0;
             if (p.z > 0 && p.z < NrOfVoxelsZ - 1)
             {
-                g.z = (this[p.z + 1.0f, p.y, p.x] - this[p.z - 1.0f, p.y, p.x]) / VoxelSizeZ;
+                g.z = (this[p.z + 1.0f, p.y, p.x] - this[p.z - 1.0f, p.y, p.x]) / (2.0 * VoxelSizeZ);
             }
             else { g.z = 0.0; }
             return g;

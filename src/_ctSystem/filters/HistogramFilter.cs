@@ -118,7 +118,7 @@ namespace ImageClasses.Filters
                             yq++;
                         }
                     }
-                    resultSliceSub[0, z, x] = yq + minVal;
+                    resultSliceSub[0, z, x] = Math.Max(0, yq - 1) + minVal;
                 }
         }
 

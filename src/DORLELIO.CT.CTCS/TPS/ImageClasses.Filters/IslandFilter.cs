@@ -48,7 +48,7 @@ namespace ImageClasses.Filters
         {
             List<Island> islandList = new List<Island>();
             int labelIndexOffset = 4;
-            int blobMinSize = (int)Math.Round(Math.PI * (maxBBmm * maxBBmm / 4.0) / ((image.VoxelSizeX * image.VoxelSizeZ)));
+            int blobMinSize = (int)Math.Round(Math.PI * (maxBBmm * maxBBmm / 4.0) / ((image.VoxelSizeY * image.VoxelSizeZ)));
 
             Island goodOutsideIsland = null;
             ImageRWslices16 infoIm = new ImageRWslices16(1, image.NrOfVoxelsY, image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
@@ -164,8 +164,8 @@ namespace ImageClasses.Filters
             this.image = image; // to be used above if needed (labelIm)
 
             outSideLung = null;
-            int blobMinSize = (int)Math.Round(Math.PI * (minAreaDiamMM * minAreaDiamMM / 4.0) / ((image.VoxelSizeX * image.VoxelSizeZ)));
-            int outsideSize = (int)Math.Round(Math.PI * (maxBBmm * maxBBmm / 4.0) / ((image.VoxelSizeX * image.VoxelSizeZ)));
+            int blobMinSize = (int)Math.Round(Math.PI * (minAreaDiamMM * minAreaDiamMM / 4.0) / ((image.VoxelSizeY * image.VoxelSizeZ)));
+            int outsideSize = (int)Math.Round(Math.PI * (maxBBmm * maxBBmm / 4.0) / ((image.VoxelSizeY * image.VoxelSizeZ)));
             if (sliceIm == null ||
                 sliceIm.NrOfVoxelsX != 1 ||
                 sliceIm.NrOfVoxelsY != image.NrOfVoxelsY ||
@@ -354,8 +354,8 @@ namespace ImageClasses.Filters
             this.image = image; // to be used above if needed (labelIm)
 
             outSideLung = null;
-            int blobMinSize = (int)Math.Round(Math.PI * (minAreaDiamMM * minAreaDiamMM / 4.0) / ((image.VoxelSizeX * image.VoxelSizeZ)));
-            int outsideSize = (int)Math.Round(Math.PI * (maxBBmm * maxBBmm / 4.0) / ((image.VoxelSizeX * image.VoxelSizeZ)));
+            int blobMinSize = (int)Math.Round(Math.PI * (minAreaDiamMM * minAreaDiamMM / 4.0) / ((image.VoxelSizeY * image.VoxelSizeZ)));
+            int outsideSize = (int)Math.Round(Math.PI * (maxBBmm * maxBBmm / 4.0) / ((image.VoxelSizeY * image.VoxelSizeZ)));
             if (sliceIm == null ||
                 sliceIm.NrOfVoxelsX != 1 ||
                 sliceIm.NrOfVoxelsY != image.NrOfVoxelsY ||

@@ -8,7 +8,7 @@ namespace ImageClasses
             {
                 for (int time = 0; time < (times + 1); time++)
                 {
-                    byte[,] tmpSlice = new byte[image.NrOfVoxelsY,image.NrOfVoxelsX];
+                    byte[,] tmpSlice = (byte[,])image.GetSlice(i).Clone();
 
                     for (int y = 1; y < (image.NrOfVoxelsY - 1); y++)
                     {
@@ -22,19 +22,19 @@ namespace ImageClasses
                                 {
                                     label = image[i, y, x + 1];
                                 }
-                                else if (image[i, y, x - 1] != 0)
+                                if (image[i, y, x - 1] != 0)
                                 {
                                     if (label != 0 && image[i, y, x - 1] != label)
                                         continue;
                                     label = image[i, y, x - 1];
                                 }
-                                else if (image[i, y + 1, x] != 0)
+                                if (image[i, y + 1, x] != 0)
                                 {
                                     if (label != 0 && image[i, y + 1, x] != label)
                                         continue;
                                     label = image[i, y + 1, x];
                                 }
-                                else if (image[i, y - 1, x] != 0)
+                                if (image[i, y - 1, x] != 0)
                                 {
                                     if (label != 0 && image[i, y - 1, x] != label)
                                         continue;
@@ -58,7 +58,7 @@ namespace ImageClasses
             {
                 for (int time = 0; time < (times + 1); time++)
                 {
-                    byte[,] tmpSlice = new byte[image.NrOfVoxelsY, image.NrOfVoxelsX];
+                    byte[,] tmpSlice = (byte[,])image.GetSlice(i).Clone();
 
                     for (int y = 1; y < (image.NrOfVoxelsY - 1); y++)
                     {
@@ -85,7 +85,7 @@ namespace ImageClasses
         public static void erode(ImageRWslices8 image, int times)
         {
             ImageRWslices8 tmp_img = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY, image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
-            for (int time = 0; time < 1; time++)
+            for (int time = 0; time < (times + 1); time++)
             {
                 for (int z = 1; z < (image.NrOfVoxelsZ - 1); z++)
                 {
