@@ -146,10 +146,10 @@ public static partial class ImageVolumeUtilities {
                     y += 2;
                 }
             }
-            if (zr == 1 && z2 < NrOfVoxelsZSub) {
+            if ((zr == 1 || z == NrOfVoxelsZ - 1) && z2 < NrOfVoxelsZSub) {
                 for (int y = 0; y < NrOfVoxelsYSub; y++) {
                     for (int x = 0; x < NrOfVoxelsXSub; x++) {
-                        subIm[z2,y,x] = (smoothedIm[0,y,x]+ smoothedIm[1,y,x])/2 ;
+                        subIm[z2,y,x] = (smoothedIm[0,y,x]+ smoothedIm[zr,y,x])/2 ;
                     }
                 }
                 z2++;
@@ -626,10 +626,10 @@ public static partial class ImageVolumeUtilities {
         double cosa = Math.Cos(alpha);
 
         transMat = new Transform3D();
-        transMat.set(0,0, cosa);
-        transMat.set(0,1, sina);
-        transMat.set(1,0,-sina);
         transMat.set(1,1, cosa);
+        transMat.set(1,2, sina);
+        transMat.set(2,1,-sina);
+        transMat.set(2,2, cosa);
         
         // rotated corners
         List<IntPoint3D> pl = new List<IntPoint3D>();
@@ -1269,7 +1269,7 @@ public static partial class ImageVolumeUtilities {
                     sum += im[z,y,Math.Max(0,x-3)]+im[z,y,Math.Max(0,x-4)];
                     sum+=6*im[z,y,Math.Min(xdim-1,x+1)]+4*im[z,y,Math.Min(xdim-1,x+2)];
                     sum+=im[z,y,Math.Min(xdim-1,x+3)]+im[z,y,Math.Min(xdim-1,x+4)];
-                    im[z,y,x] = Mconvert.toUshort(sum/20.0);
+                    im[z,y,x] = Mconvert.toUshort(sum/28.0);
                 }
             }
             });
@@ -1292,7 +1292,7 @@ public static partial class ImageVolumeUtilities {
                     sum += im[z,y,Math.Max(0,x-3)]+im[z,y,Math.Max(0,x-4)];
                     sum+=6*im[z,y,Math.Min(xdim-1,x+1)]+4*im[z,y,Math.Min(xdim-1,x+2)];
                     sum+=im[z,y,Math.Min(xdim-1,x+3)]+im[z,y,Math.Min(xdim-1,x+4)];
-                    im[z,y,x] = Mconvert.toUshort(sum/20.0);
+                    im[z,y,x] = Mconvert.toUshort(sum/28.0);
                 }
             }
             
@@ -1302,7 +1302,7 @@ public static partial class ImageVolumeUtilities {
                     sum += im[z,Math.Max(0,y-3),x]+im[z,Math.Max(0,y-4),x];
                     sum+=6*im[z,Math.Min(ydim-1,y+1),x]+4*im[z,Math.Min(ydim-1,y+2),x];
                     sum+=im[z,Math.Min(ydim-1,y+3),x]+im[z,Math.Min(ydim-1,y+4),x];
-                    im[z,y,x] = Mconvert.toUshort(sum/20.0);
+                    im[z,y,x] = Mconvert.toUshort(sum/28.0);
                 }
             }
             });
@@ -1329,7 +1329,7 @@ public static partial class ImageVolumeUtilities {
                         sum += im[Math.Max(0,z-3),y,x]+im[Math.Max(0,z-4),y,x];
                         sum+=6*im[Math.Min(zdim-1,z+1),y,x]+4*im[Math.Min(zdim-1,z+2),y,x];
                         sum+=im[Math.Min(zdim-1,z+3),y,x]+im[Math.Min(zdim-1,z+4),y,x];
-                        im[z,y,x] = Mconvert.toUshort(sum/20.0);
+                        im[z,y,x] = Mconvert.toUshort(sum/28.0);
                     }
                 }
             });
@@ -1408,7 +1408,7 @@ public static partial class ImageVolumeUtilities {
                 for (int x=0; x<xdim; x++) {
                     int sum = 3*im[z,y,x] - im[z,y,Math.Max(0,x-2)] - im[z,y,Math.Max(0,x-1)];
                     sum+=3*im[z,y,Math.Min(xdim-1,x+1)] - im[z, y, Math.Min(xdim-1,x+2)];
-                    im[z,y,x] = Mconvert.toUshort(sum/5.0);
+                    im[z,y,x] = Mconvert.toUshort(sum/3.0);
                 }
             }
             
@@ -1416,7 +1416,7 @@ public static partial class ImageVolumeUtilities {
                 for (int y=0; y<ydim; y++) {
                     int sum = 3*im[z,y,x] - im[z,Math.Max(0,y-2),x] - im[z,Math.Max(0,y-1),x];
                     sum+=3*im[z,Math.Min(ydim-1,y+1),x] - im[z,Math.Min(ydim-1,y+2),x];
-                    im[z,y,x] = Mconvert.toUshort(sum/5.0);
+                    im[z,y,x] = Mconvert.toUshort(sum/3.0);
                 }
             }
 
@@ -1465,7 +1465,7 @@ public static partial class ImageVolumeUtilities {
                     for (int x=0; x<xdim; x++) {
                         int sum = 3*im[z,y,x]-im[Math.Max(0,z-2),y,x]-im[Math.Max(0,z-1),y,x];
                         sum+=3*im[Math.Min(zdim-1,z+1),y,x]-im[Math.Min(zdim-1,z+2),y,x];
-                        im[z,y,x] = Mconvert.toUshort(sum/5.0);
+                        im[z,y,x] = Mconvert.toUshort(sum/3.0);
                     }
                 }
             });
@@ -1581,7 +1581,7 @@ public static partial class ImageVolumeUtilities {
                         }
                     }
                 }
-                mipSlice[z,0,x] = maxVal;
+                mipSlice[0,z,x] = maxVal;
             }
             });
             if (zdim >= 100) {
@@ -1607,7 +1607,7 @@ public static partial class ImageVolumeUtilities {
                         maxVal = image[z,y,x] - vesselImage[z,y,x];
                     }
                 }
-                mipSlice[z,0,x] = maxVal;
+                mipSlice[0,z,x] = maxVal;
             }
             });
             if (zdim >= 100) {
@@ -1642,7 +1642,7 @@ public static partial class ImageVolumeUtilities {
                         }
                     }
                 }
-                mipSlice[z,0,y] = maskedMax;
+                mipSlice[0,z,y] = maskedMax;
             }
             });
             if (zdim >= 100) {
@@ -1680,7 +1680,7 @@ public static partial class ImageVolumeUtilities {
                         maxVal = image[z,y,x];
                     }
                 }
-                mipSlice[z,0,x] = maxVal;
+                mipSlice[0,z,x] = maxVal;
             }
             });
             if (zdim >= 100) {
@@ -2822,7 +2822,7 @@ public static  double[] HesseEigenvaluesClampCubic(this IImageVolume16bitSlices 
         {
             return ret;
         } 
-        c = q / Math.Abs(q) *Math.Sqrt(Math.Abs(p) / 3);
+        c = (q < 0 ? -1 : 1) *Math.Sqrt(Math.Abs(p) / 3);
         double temp = q / (2 * c * c * c);
         if (CD > -1.0E-6)
         {
@@ -3186,7 +3186,7 @@ public static  double[] HesseEigenvaluesClampCubic(this IImageVolume16bitSlices 
                 }
             }    
         }
-        public static ImageRWslices8 erodeImageXYZ(IImageVolume8bitSlices image) {
+        public static ImageRWslices8 dilateImageXYZ(IImageVolume8bitSlices image) {
             ImageRWslices8 tmpIm = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY,
                 image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
             for (int z = 1; z < image.NrOfVoxelsZ -1; z++) {
@@ -3208,7 +3208,7 @@ public static  double[] HesseEigenvaluesClampCubic(this IImageVolume16bitSlices 
         }
         
         
-        public static ImageRWslices8 dilateImageXYZ(IImageVolume8bitSlices image) {
+        public static ImageRWslices8 erodeImageXYZ(IImageVolume8bitSlices image) {
             ImageRWslices8 tmpIm = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY,
                 image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
             for (int z = 1; z < image.NrOfVoxelsZ -1; z++) {
@@ -3244,7 +3244,7 @@ public static  double[] HesseEigenvaluesClampCubic(this IImageVolume16bitSlices 
                             if (!(
                             v1 == 0  && v2 == 0 && 
                             v3 == 0 && v4 == 0 )) {
-                                int n = Math.Min(Math.Min(v1,v2),Math.Min(v3,v4));
+                                int n = v1 != 0 ? v1 : v2 != 0 ? v2 : v3 != 0 ? v3 : v4;
                                 tempInt[x + image.NrOfVoxelsX *y] = (byte) n;
                             }
                         } else {
