@@ -84,6 +84,7 @@ namespace ImageClasses
 			public MyEnumerator(Neighborhood26 neighborhood)
 			{
 				this.neighborhood = neighborhood;
+				Reset();
 			}
 			/// <summary>
 			/// Resets the enumerator to origin.
@@ -105,9 +106,6 @@ namespace ImageClasses
 			public bool MoveNext()
 			{
 				p.x++;
-				if((p.x == neighborhood.pOrigin.x)
-					&&(p.y == neighborhood.pOrigin.y)
-					&&(p.z == neighborhood.pOrigin.z)) p.x++;
 				if(p.x > neighborhood.xmax)
 				{
 					p.x=neighborhood.xmin;
@@ -119,6 +117,9 @@ namespace ImageClasses
 						if(p.z>neighborhood.zmax) return false;
 					}
 				}
+				if((p.x == neighborhood.pOrigin.x)
+					&&(p.y == neighborhood.pOrigin.y)
+					&&(p.z == neighborhood.pOrigin.z)) return MoveNext();
 				neighborhood.dist = neighborhood.distMatrix[p.x - neighborhood.pOrigin.x + 1, p.y - neighborhood.pOrigin.y + 1, p.z - neighborhood.pOrigin.z + 1];
 				return true;
 			}

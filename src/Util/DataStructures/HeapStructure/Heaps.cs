@@ -97,7 +97,7 @@ namespace ImageClasses
             if (x < 0 || heap == null || x >= heap.Length || heap[x] == null || y < 0 || y >= heap[x].Count)
                 return false;
             else
-                return heap[x].ElementAt(y).Equals(h);
+                return heap[x].ElementAt(heap[x].Count - 1 - y).Equals(h);
         }
 
     }

@@ -172,7 +172,7 @@ namespace ImageClasses
                         c2 = 0.5F * (pp1 - pm1);
                         c1 = -1.5F * p + 2F * pp1 - 0.5F * pm1 - 0.5F * pp2;
 
-                        double computeVal = Math.Max(Math.Min(((c1 * xxx + c2) * xxx + c3), 65535), 0); ;
+                        double computeVal = Math.Max(Math.Min(getCubicValue(new double[] { pm1, p, pp1, pp2 }, xxx), 65535), 0); ;
                         xIm[z, y, xBig] = (ushort)computeVal;
 
                     }
@@ -229,7 +229,7 @@ namespace ImageClasses
 
 
 
-                        double computeVal = Math.Max(Math.Min(((c1 * yyy + c2) * yyy + c3), 65535), 0);
+                        double computeVal = Math.Max(Math.Min(getCubicValue(new double[] { pm1, p, pp1, pp2 }, yyy), 65535), 0);
 
                         xyIm[z, yBig, xBig] = (ushort)Math.Max(Math.Min(computeVal, 65535), 0);
 
@@ -285,7 +285,7 @@ namespace ImageClasses
                         c2 = 0.5F * (pp1 - pm1);
                         c1 = -1.5F * p + 2F * pp1 - 0.5F * pm1 - 0.5F * pp2;
 
-                        double computeVal = Math.Max(Math.Min(((c1 * zzz + c2) * zzz + c3), 65535), 0);
+                        double computeVal = Math.Max(Math.Min(getCubicValue(new double[] { pm1, p, pp1, pp2 }, zzz), 65535), 0);
 
                         bigIm[zBig, yBig, xBig] = (ushort)Math.Max(Math.Min(computeVal, 65535), 0);
 
@@ -360,7 +360,7 @@ namespace ImageClasses
                             c2 = 0.5F * (pp1 - pm1);
                             c1 = -1.5F * p + 2F * pp1 - 0.5F * pm1 - 0.5F * pp2;
 
-                            double computeVal = Math.Max(Math.Min(((c1 * zzz + c2) * zzz + c3), 65535), 0);
+                            double computeVal = Math.Max(Math.Min(getCubicValue(new double[] { pm1, p, pp1, pp2 }, zzz), 65535), 0);
 
                             bigIm[zBig, yBig, xBig] = (ushort)Math.Max(Math.Min(computeVal, 65535), 0);
 
