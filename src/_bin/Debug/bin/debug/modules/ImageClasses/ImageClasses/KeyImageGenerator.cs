@@ -65,7 +65,7 @@ namespace ImageClasses
                     for (int j = 0; j < im.NrOfVoxelsY; j++)
                     {
                         tmpLabel = labelIm[i, j, x];
-                        if (tmpLabel == 4 || tmpLabel == 6 || tmpLabel == 4 ||tmpLabel== 4)
+                        if (tmpLabel == 4 || tmpLabel == 6 || tmpLabel == 7 ||tmpLabel== 4)
                             nrLabels++;
                     }
                if (nrLabels > maxNrLungLabels)
@@ -371,8 +371,49 @@ namespace ImageClasses
 
         public static Bitmap makeIsoKeySliceAxialRight(Interfaces.IImageVolume16bitSlices im, Interfaces.IImageVolume8bitSlices labelIm, int z, int level, int window, bool drawContours)
         {
+            Bitmap bmp = new Bitmap(im.NrOfVoxelsX, im.NrOfVoxelsY);
+            for (int i = 0; i < im.NrOfVoxelsX; i++)
+            {
+                for (int k = 0; k < im.NrOfVoxelsY; k++)
+                {
+                    double valXY = im[z, k, i];
+                    byte val = (byte)(255.0 * Math.Min(1.0, (Math.Max(0.0, (valXY - (level - window / 2)) / window))));
 
-            return null;
+                    byte blueInt = val;
+
+                    Color curColor = Color.FromArgb(255, val, val, blueInt);
+
+                    if (drawContours)
+                    {
+                        int labelAtPos = labelIm[z, k, i];
+                        int labelAtPos_right = labelIm[z, k, Math.Min(im.NrOfVoxelsX - 1, i + 1)];
+                        int labelAtPos_up = labelIm[z, Math.Min(im.NrOfVoxelsY - 1, k + 1), i];
+
+                        if (labelAtPos != labelAtPos_right)
+                        {
+                            if (labelAtPos > 1 && labelAtPos_right > 1)
+                            {
+                                blueInt = 255;
+                                val = (byte)Math.Min((byte)100, val);
+                            }
+                        }
+                        if (labelAtPos != labelAtPos_up)
+                        {
+                            if (labelAtPos > 1 && labelAtPos_up > 1)
+                            {
+                                blueInt = 255;
+                                val = (byte)Math.Min((byte)100, val);
+                            }
+                        }
+                        curColor = Color.FromArgb(255, val, val, blueInt);
+                        //red for RUL
+                        if (Math.Max(Math.Max(labelAtPos, labelAtPos_right), labelAtPos_up) == 7)
+                            curColor = Color.FromArgb(255, blueInt, val, val);
+                    }
+                    bmp.SetPixel(i, k, curColor);
+                }
+            }
+            return bmp;
         }
 
             //we are assuming that isotropic iso images are generated based on the axial images
@@ -617,8 +658,47 @@ namespace ImageClasses
 
         public static Bitmap makeIsoKeySliceAxialLeft(Interfaces.IImageVolume16bitSlices im, Interfaces.IImageVolume8bitSlices labelIm, int z, int level, int window, bool drawContours)
         {
+            Bitmap bmp = new Bitmap(im.NrOfVoxelsX, im.NrOfVoxelsY);
+            for (int i = 0; i < im.NrOfVoxelsX; i++)
+            {
+                for (int k = 0; k < im.NrOfVoxelsY; k++)
+                {
+                    double valXY = im[z, k, i];
+                    byte val = (byte)(255.0 * Math.Min(1.0, (Math.Max(0.0, (valXY - (level - window / 2)) / window))));
 
-            return null;
+                    byte greenInt = val;
+
+                    if (drawContours)
+                    {
+                        int labelAtPos = labelIm[z, k, i];
+                        int labelAtPos_right = labelIm[z, k, Math.Min(im.NrOfVoxelsX - 1, i + 1)];
+                        int labelAtPos_up = labelIm[z, Math.Min(im.NrOfVoxelsY - 1, k + 1), i];
+
+                        if (labelAtPos != labelAtPos_right)
+                        {
+                            if (labelAtPos > 1 && labelAtPos_right > 1)
+                            {
+                                greenInt = 255;
+                                val = (byte)Math.Min((byte)100, val);
+                            }
+                        }
+                        if (labelAtPos != labelAtPos_up)
+                        {
+                            if (labelAtPos > 1 && labelAtPos_up > 1)
+                            {
+                                greenInt = 255;
+                                val = (byte)Math.Min((byte)100, val);
+                            }
+                        }
+                    }
+
+                    //green for lobe borders
+                    Color curColor = Color.FromArgb(255, val, greenInt, val);
+
+                    bmp.SetPixel(i, k, curColor);
+                }
+            }
+            return bmp;
         }
 
         public static Bitmap makeIsoKeySliceSagittalLeftExtract(Interfaces.IImageVolume16bitSlices im, Interfaces.IImageVolume8bitSlices labelIm, int xPos, int yPos, int zPos, int roiSize, int level, int window, bool drawContours)
