@@ -10,42 +10,29 @@ namespace ImageClasses.Tests
 {
     public class FilterTests
     {
-        static int sum(ImageRWslices16 im)
-        {
-            int s = 0;
-            for (int z = 0; z < im.NrOfVoxelsZ; z++)
-                for (int y = 0; y < im.NrOfVoxelsY; y++)
-                    for (int x = 0; x < im.NrOfVoxelsX; x++)
-                        s += im[z, y, x];
-            return s;
-        }
 
-        static ImageRWslices16 spike16()
-        {
-            return Volumes.make16(9, 9, 9, (x, y, z) => x == 4 && y == 4 && z == 4 ? 10000 : 0);
-        }
 
         [Fact]
         public void GaussFilter_SpreadsASpikeSymmetrically()
         {
             var gauss = new GaussFilter();
-            var im = spike16();
+            var im = Volumes.spike16();
             gauss.smoothInPlaceXYZ(im, 1.0, BoundaryType.reflected);
-            Assert.InRange(sum(im), 9900, 10100);
+            Assert.InRange(Volumes.sum(im), 9900, 10100);
             Assert.Equal(im[4, 4, 3], im[4, 4, 5]);
             Assert.Equal(im[4, 4, 3], im[4, 3, 4]);
             Assert.Equal(im[4, 4, 3], im[3, 4, 4]);
             Assert.True(im[4, 4, 4] > im[4, 4, 3]);
 
-            var x = spike16();
+            var x = Volumes.spike16();
             gauss.smoothInPlaceX(x, 1.0, BoundaryType.reflected);
             Assert.True(x[4, 4, 3] > 0);
             Assert.Equal(0, x[4, 3, 4]);
-            var xy = spike16();
+            var xy = Volumes.spike16();
             gauss.smoothInPlaceXY(xy, 1.0, BoundaryType.reflected);
             Assert.Equal(xy[4, 3, 4], xy[4, 4, 5]);
             Assert.Equal(0, xy[3, 4, 4]);
-            var yz = spike16();
+            var yz = Volumes.spike16();
             gauss.smoothInPlaceYZ(yz, 1.0, BoundaryType.reflected);
             Assert.Equal(yz[3, 4, 4], yz[4, 5, 4]);
             Assert.Equal(0, yz[4, 4, 3]);

@@ -249,51 +249,38 @@ namespace ImageClasses.Tests
             Assert.Equal(0, step[1, 1, 0]);
         }
 
-        static ImageRWslices16 spike()
-        {
-            return Volumes.make16(9, 9, 9, (x, y, z) => x == 4 && y == 4 && z == 4 ? 10000 : 0);
-        }
 
-        static int sum(IImageVolume16bitSlices im)
-        {
-            int s = 0;
-            for (int z = 0; z < im.NrOfVoxelsZ; z++)
-                for (int y = 0; y < im.NrOfVoxelsY; y++)
-                    for (int x = 0; x < im.NrOfVoxelsX; x++)
-                        s += im[z, y, x];
-            return s;
-        }
 
         [Fact]
         public void GaussianConvolution()
         {
-            float[] kernel = spike().KernelX(1.0, 2.0, 0);
+            float[] kernel = Volumes.spike16().KernelX(1.0, 2.0, 0);
             Assert.Equal(5, kernel.Length);
             Assert.Equal(1, kernel.Sum(), 5);
             Assert.Equal(kernel[0], kernel[4]);
 
-            IImageVolume16bitSlices xyz = spike();
+            IImageVolume16bitSlices xyz = Volumes.spike16();
             xyz.SmoothGaussXYZ(1.0);
-            Assert.InRange(sum(xyz), 9900, 10100);
+            Assert.InRange(Volumes.sum(xyz), 9900, 10100);
             Assert.Equal(xyz[4, 4, 3], xyz[4, 3, 4]);
             Assert.Equal(xyz[4, 4, 3], xyz[3, 4, 4]);
 
-            IImageVolume16bitSlices xy = spike();
+            IImageVolume16bitSlices xy = Volumes.spike16();
             xy.SmoothGaussXY(1.0);
             Assert.Equal(xy[4, 4, 3], xy[4, 5, 4]);
             Assert.Equal(0, xy[3, 4, 4]);
-            IImageVolume16bitSlices one = spike();
+            IImageVolume16bitSlices one = Volumes.spike16();
             one.SmoothGaussXY(1.0, BoundaryType.zero, 3);   // another slice only
             Assert.Equal(10000, one[4, 4, 4]);
             one.SmoothGaussXY(1.0, BoundaryType.zero, 4);
             Assert.Equal(xy[4, 4, 3], one[4, 4, 3]);
 
-            IImageVolume16bitSlices yz = spike();
+            IImageVolume16bitSlices yz = Volumes.spike16();
             yz.SmoothGaussYZ(1.0);
             Assert.Equal(yz[3, 4, 4], yz[4, 5, 4]);
             Assert.Equal(0, yz[4, 4, 3]);
 
-            IImageVolume16bitSlices copy = spike();
+            IImageVolume16bitSlices copy = Volumes.spike16();
             IImageVolume16bitSlices target = copy.newImageSlices16LikeThis();
             copy.SmoothGaussXYZintoCopy(target, 1.0, BoundaryType.zero);
             Assert.True(target.CheckIfEqual(xyz));
@@ -305,7 +292,7 @@ namespace ImageClasses.Tests
             Assert.Equal(labels[4, 4, 3], labels[3, 4, 4]);
 
             // with a mask only the mask voxels change
-            IImageVolume16bitSlices masked = spike();
+            IImageVolume16bitSlices masked = Volumes.spike16();
             var mask = Volumes.make8(9, 9, 9, (x, y, z) => x >= 4 ? 1 : 0);
             masked.SmoothGaussXYZ(mask, 1.0);
             Assert.Equal(0, masked[4, 4, 3]);

@@ -29,6 +29,24 @@ namespace ImageClasses.Tests
         }
 
         /// <summary>
+        /// a 9 x 9 x 9 volume of zeros with 10000 in the centre
+        /// </summary>
+        public static ImageRWslices16 spike16()
+        {
+            return make16(9, 9, 9, (x, y, z) => x == 4 && y == 4 && z == 4 ? 10000 : 0);
+        }
+
+        public static int sum(Interfaces.IImageVolume16bitSlices im)
+        {
+            int s = 0;
+            for (int z = 0; z < im.NrOfVoxelsZ; z++)
+                for (int y = 0; y < im.NrOfVoxelsY; y++)
+                    for (int x = 0; x < im.NrOfVoxelsX; x++)
+                        s += im[z, y, x];
+            return s;
+        }
+
+        /// <summary>
         /// asserts a volume holds f(x, y, z) at each voxel
         /// </summary>
         public static void assertValues(Interfaces.IImageVolume16bitSlices im, int nx, int ny, int nz, Func<int, int, int, int> f)
