@@ -104,6 +104,8 @@ namespace ImageClasses.Tests
         public void DicomSorter_GroupsSeries()
         {
             writeFolder();
+            new DicomWriter { transferSyntax = "1.2.840.10008.1.2.2\0", seriesUID = "9.9" }   // big endian: refused
+                .write(Path.Combine(dir, "be.dcm"), 0, (r, c) => 0);
             var sorter = new DICOMSorter(dir);
             sorter.scanDicomFiles();
             Assert.Equal(2, sorter.allSeries.Count);

@@ -17,6 +17,7 @@ namespace ImageClasses.Tests
         public string pixelSpacing = "0.7\\0.6";
         public string slope = "1", intercept = "-1024";
         public int rows = 128, columns = 128;
+        public string transferSyntax;   // to write another transfer syntax UID than the one used
 
         readonly SortedDictionary<uint, Tuple<string, byte[]>> elements = new SortedDictionary<uint, Tuple<string, byte[]>>();
 
@@ -63,7 +64,7 @@ namespace ImageClasses.Tests
             {
                 w.Write(new byte[128]);
                 w.Write(Encoding.ASCII.GetBytes("DICM"));
-                string ts = explicitVR ? "1.2.840.10008.1.2.1\0" : "1.2.840.10008.1.2\0";
+                string ts = transferSyntax ?? (explicitVR ? "1.2.840.10008.1.2.1\0" : "1.2.840.10008.1.2\0");
                 writeElement(w, 0x00020010, "UI", Encoding.ASCII.GetBytes(ts), true);
                 foreach (var e in elements)
                 {

@@ -128,6 +128,13 @@ namespace ImageClasses.Tests
             Volumes.assertValues(new ImageRWslices16(path("sz")), 2, 2, 3, (y, z, x) => g(x, y, 1 - z));
             rgb.WriteIdsImageCoronalInvertedZ(path("cz"));
             Volumes.assertValues(new ImageRWslices16(path("cz")), 3, 2, 2, (x, z, y) => g(x, y, 1 - z));
+            rgb.WriteIdsImageSagittal(path("s"));
+            Volumes.assertValues(new ImageRWslices16(path("s")), 2, 2, 3, (y, z, x) => g(x, y, z));
+            rgb.WriteIdsImage8bit(path("b"));
+            var b = new ImageRWslices8(path("b"));
+            Assert.Equal(3, b.NrOfVoxelsX);
+            Assert.Equal(g(2, 1, 0), b[0, 1, 2]);
+            Assert.Equal(g(1, 0, 1), b[1, 0, 1]);
         }
 
         [Theory]
