@@ -32,7 +32,7 @@ namespace PMS.CT.CTCS.Definition
         /// </summary>
         public static string ImplicitVR(uint tag)
         {
-            return tag == ROWS || tag == COLUMNS ? "US" : tag == PIXEL_DATA ? "OW" : "";
+            return tag == ROWS || tag == COLUMNS ? "US" : "";
         }
     }
 }
