@@ -72,6 +72,18 @@ namespace ImageClasses.Tests
             string[] files = writeFolder();
             assertCtVolume(new DICOMReader(files).inputImage);
             Assert.Null(new DICOMReader(new[] { files[0] }).inputImage);
+            Assert.Null(new DICOMReader(writeJpegSlices()).inputImage);
+        }
+
+        /// <summary>
+        /// two slices in JPEG baseline, a transfer syntax the DICOM stand-in refuses
+        /// </summary>
+        string[] writeJpegSlices()
+        {
+            var jpeg = new DicomWriter { transferSyntax = "1.2.840.10008.1.2.4.50", seriesUID = "7.7" };
+            jpeg.write(path("j0.dcm"), 0, (r, c) => 0);
+            jpeg.write(path("j1.dcm"), 5, (r, c) => 0);
+            return new[] { path("j0.dcm"), path("j1.dcm") };
         }
 
         [Fact]
@@ -98,6 +110,9 @@ namespace ImageClasses.Tests
             Assert.Equal(-1000, im.Intercept);
             Assert.Equal(100 * 7 + 9, im[0, 7, 9]);
             Assert.Null(DICOMReader.loadDicomSingleFile(Path.Combine(dir, "missing.dcm")));
+            File.WriteAllText(path("notes.txt"), "not DICOM");
+            Assert.Null(DICOMReader.loadDicomSingleFile(path("notes.txt")));
+            Assert.Null(DICOMReader.loadDicomSingleFile(writeJpegSlices()[0]));
         }
 
         [Fact]

@@ -70,6 +70,8 @@ namespace ImageClasses.Tests
             File.WriteAllText(path("d.mhd"), "DimSize = 3 1 1\nElementType = MET_USHORT\nElementDataFile = d.dat\n");
             File.WriteAllBytes(path("d.dat"), new byte[] { 5, 0, 0x90, 0, 0, 1 });
             assert8(new ImageRWslices8(path("d.mhd")), 3, 1, 1, (x, y, z) => new[] { 5, 144, 255 }[x]);
+            File.WriteAllBytes(path("d.dat"), new byte[] { 5, 0, 0x90, 0 });   // too short for 3 MET_USHORT voxels: refused
+            Assert.Null(new ImageRWslices8(path("d.mhd")).GetImageVolume());
 
             // .bm bit mask as text
             File.WriteAllText(path("e.bm"), "# mask\nNUMVOX\n3 2 1\nVOXEXT\n0.5 0.5 1\nBITMASK\n\u0001\u0000\u0001\u0000\u0001\u0000");
@@ -113,6 +115,8 @@ namespace ImageClasses.Tests
             im.WriteMhdIcsImage8bit(path("mz"), true);
             Assert.Equal(ICSHeader.CompressionType.GZIP, new ICSHeader(path("mz")).ComType);
             Volumes.assertValues(new ImageRWslices16(path("mz.mhd")), 4, 3, 2, label);
+            assert8(new ImageRWslices8(path("mz.mhd")), 4, 3, 2, label);
+            Assert.Null(new ImageRWslices8(path("mz.ics")).GetImageVolume());   // a gzip .ids is left unread
 
             im.WriteVSRImage(path("v"));
             var v = new ImageRWslices8(path("v.vsr"));
@@ -212,6 +216,7 @@ namespace ImageClasses.Tests
             floatVolume().WriteIdsImage(path("f"));
             assertFloat(new ImageRWfloatSlices(path("f.ics")));
             assertFloat(ImageRWfloat.readIdsImage(path("f.ics")));
+            Assert.Null(new ImageRWfloatSlices(path("nothere.ics")).sliceData32);
 
             File.WriteAllText(path("g.mhd"), "DimSize = 2 1 1\nElementSpacing = 1 1 2\nElementType = MET_FLOAT\nElementDataFile = g.raw\n");
             using (var w = new BinaryWriter(File.Create(path("g.raw"))))
@@ -246,6 +251,7 @@ namespace ImageClasses.Tests
             var vec = new ImageVec(path("v"));
             Assert.Equal(3, vec.NrOfVoxelsZ);
             Assert.Equal(new DoubleVector3D(2, 6, -4), vec[2, 2, 2]);
+            Assert.Equal(0, new ImageVec(path("nothere")).NrOfVoxelsX);
 
             DoubleVector3D ev = vec.getGrads()[1, 1, 1];   // central differences: diag(2, 6, -4)
             Assert.Equal(6, ev.x, 9);

@@ -266,7 +266,14 @@ namespace ImageClasses
             DICOMParser parser = new DICOMParser();
             // to speed up, we parse the meta data only:
             bool parseMetaDataOnly = true;
-            parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            try
+            {
+                parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            }
+            catch
+            {
+                return 0;
+            }
             double sliceLocation;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.SLICE_LOCATION, out sliceLocation);
@@ -496,7 +503,14 @@ namespace ImageClasses
 
             // to speed up, we parse the meta data only:
             bool parseMetaDataOnly = true;
-            parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            try
+            {
+                parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            }
+            catch
+            {
+                return "";
+            }
             string patientName;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.PATIENTS_NAME, out patientName);
@@ -519,7 +533,14 @@ namespace ImageClasses
             DICOMParser parser = new DICOMParser();
             // to speed up, we parse the meta data only:
             bool parseMetaDataOnly = true;
-            parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            try
+            {
+                parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            }
+            catch
+            {
+                return "";
+            }
             string patientPosition;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.PATIENT_POSITION, out patientPosition);

@@ -20,6 +20,7 @@ namespace ImageClasses
            if (fileName.EndsWith("ics"))
            {
                ImageRWfloatSlices temp = (ImageRWfloatSlices)readIdsImage(fileName);
+               if (temp == null) return;
                sliceData32 = temp.sliceData32;
                this.NrOfVoxelsX = temp.NrOfVoxelsX;
                this.NrOfVoxelsY = temp.NrOfVoxelsY;

@@ -190,7 +190,7 @@ namespace ImageClasses
 
             FileInfo fid = new FileInfo(fileName + ".ids");
             long voxelCount = (long)NrOfVoxelsX * NrOfVoxelsY * NrOfVoxelsZ;
-            if (NrOfVoxelsX < 0 || NrOfVoxelsY < 0 || NrOfVoxelsZ < 0 || fid.Length < voxelCount)
+            if (NrOfVoxelsX < 0 || NrOfVoxelsY < 0 || NrOfVoxelsZ < 0 || fid.Length < voxelCount || icsH.ComType == ICSHeader.CompressionType.GZIP)
                 return;
 
             try
@@ -517,6 +517,7 @@ namespace ImageClasses
                 }
             }
             string dataFile = fileName + ".raw";
+            bool dataIsCompressed = false;
             tr.Close();
             tr = fi.OpenText();
             while ((line = tr.ReadLine()) != null)
@@ -524,6 +525,8 @@ namespace ImageClasses
                 words = line.Split(new Char[] { '\t', ' ' });
                 if (words[0] == "ElementDataFile" && words.Length > 2)
                     dataFile = fi.DirectoryName + "/" + words[2];
+                if (words[0] == "CompressedData" && words.Length > 2)
+                    dataIsCompressed = words[2].ToLower().IndexOf("true") >= 0;
             }
             tr.Close();
 
@@ -535,7 +538,7 @@ namespace ImageClasses
             this.fullFileName = fi.FullName;
 
             FileInfo fid = new FileInfo(dataFile);
-            if (dimx < 0 || dimy < 0 || dimz < 0 || fid.Length < (long)dimx * dimy * dimz)
+            if (dimx < 0 || dimy < 0 || dimz < 0 || (!dataIsCompressed && fid.Length < (long)dimx * dimy * dimz * (nBits / 8)))
                 return;
 
             try
@@ -575,7 +578,10 @@ namespace ImageClasses
                 return;
             }
 
-            BinaryReader br = new BinaryReader(fid.OpenRead());
+            Stream dataStream = fid.OpenRead();
+            if (dataIsCompressed)
+                dataStream = new System.IO.Compression.GZipStream(dataStream, System.IO.Compression.CompressionMode.Decompress);
+            BinaryReader br = new BinaryReader(dataStream);
 
             if (nBits == 8)
             {
