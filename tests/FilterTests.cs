@@ -44,6 +44,19 @@ namespace ImageClasses.Tests
             Assert.Equal(f[0, 4, 3], f[0, 4, 5]);
             Assert.Equal(0, f[0, 3, 4]);
             Assert.Equal(1000, f.sum(), 1);
+
+            // the first derivative (sigma 2) of a ramp rising 3 per voxel, convolved as the filter convolves
+            var ramp = new ImageRWfloatSlices(17, 1, 1, 1, 1, 1);
+            for (int i = 0; i < 17; i++)
+                ramp[0, 0, i] = 3 * i;
+            float[] d1 = GaussFilter.KernelX(ramp, 2.0, gauss.GaussSupport, 1);
+            Assert.Equal(9, d1.Length);
+            gauss.convolveSliceX(0, ramp, ramp, d1);
+            Assert.Equal(2.51, ramp[0, 0, 8], 2);
+            var im16 = Volumes.spike16();   // the other kernels, on voxels of 1 mm, are the same
+            foreach (float[] k in new[] { GaussFilter.KernelY(ramp, 2.0, gauss.GaussSupport, 1), GaussFilter.KernelZ(ramp, 2.0, gauss.GaussSupport, 1), ramp.KernelZ(ramp, 2.0, gauss.GaussSupport, 1),
+                GaussFilter.KernelX(im16, 2.0, gauss.GaussSupport, 1), GaussFilter.KernelY(im16, 2.0, gauss.GaussSupport, 1), GaussFilter.KernelZ(im16, 2.0, gauss.GaussSupport, 1) })
+                Assert.Equal(d1, k);
         }
 
         [Fact]

@@ -118,6 +118,18 @@ namespace ImageClasses.Tests
             DoublePoint3D gf = ramp.gradient(new FloatPoint3D(2.5f, 1.5f, 1f));
             Assert.Equal(6, gf.x, 4);
             Assert.Equal(2, gf.y, 4);
+            DoublePoint3D gl = ramp.gradient(new FloatPoint3D(3f, 2f, 1f));   // neighbours on the last planes in x and y
+            Assert.Equal(6, gl.x, 4);
+            Assert.Equal(2, gl.y, 4);
+            Assert.Equal(0, ramp[1f, 1f, 5f]);   // outside the volume
+
+            // Gaussian derivatives (sigma 2) of a ramp rising 3 per voxel in x and in y
+            var gaussX = make(17, 17, 1, (x, y, z) => 3 * x + 3 * y);
+            ImageRWfloat gaussY = gaussX.copy();
+            gaussX.GradientGaussX(2, BoundaryType.reflected);
+            gaussY.GradientGaussY(2, BoundaryType.reflected);
+            Assert.Equal(2.51, gaussX[0, 8, 8], 2);
+            Assert.Equal(2.51, gaussY[0, 8, 8], 2);
         }
 
         [Fact]
@@ -156,9 +168,17 @@ namespace ImageClasses.Tests
         [Fact]
         public void FloatFiles_WrittenAndReadBack()
         {
+            underGermanCulture(writeAndReadBack);   // voxel sizes are written in en-US all the same
+        }
+
+        void writeAndReadBack()
+        {
             var im = make(3, 2, 2, (x, y, z) => 1.5f * x + 10 * y + 100 * z, 0.5, 0.6, 2);
             im.WriteIdsImage(path("s"), 1000, 2f);
             Volumes.assertValues(new ImageRWslices16(path("s")), 3, 2, 2, (x, y, z) => (int)(2 * (1.5f * x + 10 * y + 100 * z) + 1000));
+            Assert.Equal(0.6, new ImageRWslices16(path("s")).VoxelSizeY);
+            im.WriteIdsImageScaleSliceWise(path("sw"));
+            Assert.Equal(0.5, new ImageRWslices16(path("sw")).VoxelSizeX);
             make(1, 1, 2, (x, y, z) => z == 0 ? -600 : 20000).WriteIdsImage(path("c"), 0, 1f);
             Volumes.assertValues(new ImageRWslices16(path("c")), 1, 1, 2, (x, y, z) => z == 0 ? 0 : 20000);   // clamped
 
@@ -169,15 +189,19 @@ namespace ImageClasses.Tests
 
             im.WriteIdsImageInvertedY(path("iy"), 0, 1f);
             Volumes.assertValues(new ImageRWslices16(path("iy")), 3, 2, 2, (x, y, z) => (int)(1.5f * x + 10 * (1 - y) + 100 * z));
+            Assert.Equal(0.6, new ImageRWslices16(path("iy")).VoxelSizeY);
             im.WriteIdsImageCoronal(path("cor"), 0, 1f);
             var cor = new ImageRWslices16(path("cor"));
             Volumes.assertValues(cor, 3, 2, 2, (x, zr, y) => (int)(1.5f * x + 10 * y + 100 * (1 - zr)));
             Assert.Equal(2, cor.VoxelSizeY);
+            Assert.Equal(0.6, cor.VoxelSizeZ);
 
             im.WriteIdsImageMaxProjectionZ(path("mip"));
             ImageRWfloat mip = ImageRWfloat.readIdsImage(path("mip.ics"));
             Assert.Equal(1, mip.NrOfVoxelsZ);
             Assert.Equal(113f, mip[0, 1, 2]);
+            make(1, 1, 2, (x, y, z) => z == 0 ? -7 : -3).WriteIdsImageMaxProjectionZ(path("neg"));
+            Assert.Equal(-3f, ImageRWfloat.readIdsImage(path("neg.ics"))[0, 0, 0]);
         }
     }
 }

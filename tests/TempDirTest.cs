@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace ImageClasses.Tests
 {
@@ -24,6 +26,23 @@ namespace ImageClasses.Tests
         protected string path(string name)
         {
             return Path.Combine(dir, name);
+        }
+
+        /// <summary>
+        /// runs the writes and reads of a test under the German culture, with its decimal comma
+        /// </summary>
+        protected static void underGermanCulture(Action run)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         /// <summary>

@@ -387,6 +387,8 @@ namespace ImageClasses.Tests
             Assert.Equal(5, nr[0], 4);
             Assert.Equal(3, nr[1], 4);
             Assert.Equal(1, nr[2], 4);
+            Assert.Equal(new double[] { 80, 80, 80 }, ImageVolumeUtilities.eigenValuesNewtonRaphson(80, 0, 0, 80, 0, 80));   // the start is already the root
+            Assert.Equal(new double[] { 80, 80, 0 }, ImageVolumeUtilities.eigenValuesNewtonRaphson(80, 0, 0, 80, 0, 0));
 
             // a bright plate across x: its normal is the x axis
             var plate = Volumes.make16(7, 7, 7, (x, y, z) => 2000 - 10 * (x - 3) * (x - 3));

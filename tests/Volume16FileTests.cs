@@ -113,7 +113,12 @@ namespace ImageClasses.Tests
         [Fact]
         public void ImageRWWriters_ReadBack()
         {
-            var rgb = new ImageRWslices24(3, 2, 2, 1, 1, 1);
+            underGermanCulture(writeImageRWAndReadBack);   // voxel sizes are written in en-US all the same
+        }
+
+        void writeImageRWAndReadBack()
+        {
+            var rgb = new ImageRWslices24(3, 2, 2, 0.5, 1.25, 2);
             for (int z = 0; z < 2; z++)
                 for (int y = 0; y < 2; y++)
                     for (int x = 0; x < 3; x++)
@@ -122,17 +127,23 @@ namespace ImageClasses.Tests
 
             rgb.WriteIdsImage(path("w"));
             Volumes.assertValues(new ImageRWslices16(path("w")), 3, 2, 2, g);
+            Assert.Equal(1.25, new ImageRWslices16(path("w")).VoxelSizeY);
             rgb.WriteIdsImageInvertedY(path("iy"));
             Volumes.assertValues(new ImageRWslices16(path("iy")), 3, 2, 2, (x, y, z) => g(x, 1 - y, z));
+            Assert.Equal(1.25, new ImageRWslices16(path("iy")).VoxelSizeY);
             rgb.WriteIdsImageSagittalInvertedZ(path("sz"));
             Volumes.assertValues(new ImageRWslices16(path("sz")), 2, 2, 3, (y, z, x) => g(x, y, 1 - z));
+            Assert.Equal(0.5, new ImageRWslices16(path("sz")).VoxelSizeZ);
             rgb.WriteIdsImageCoronalInvertedZ(path("cz"));
             Volumes.assertValues(new ImageRWslices16(path("cz")), 3, 2, 2, (x, z, y) => g(x, y, 1 - z));
+            Assert.Equal(1.25, new ImageRWslices16(path("cz")).VoxelSizeZ);
             rgb.WriteIdsImageSagittal(path("s"));
             Volumes.assertValues(new ImageRWslices16(path("s")), 2, 2, 3, (y, z, x) => g(x, y, z));
+            Assert.Equal(1.25, new ImageRWslices16(path("s")).VoxelSizeX);
             rgb.WriteIdsImage8bit(path("b"));
             var b = new ImageRWslices8(path("b"));
             Assert.Equal(3, b.NrOfVoxelsX);
+            Assert.Equal(0.5, b.VoxelSizeX);
             Assert.Equal(g(2, 1, 0), b[0, 1, 2]);
             Assert.Equal(g(1, 0, 1), b[1, 0, 1]);
         }
@@ -270,6 +281,15 @@ namespace ImageClasses.Tests
                     for (int x = 0; x < 5; x++)
                         im.SetVoxel(x, y, z, step[x]);
             Assert.Equal(115, im.meanShiftFilter26(new IntPoint3D(2, 1, 1), 80, 5));
+
+            // central differences next to the last row and slice of a ramp read as 10 + 20x + 30y + 50z (GetVoxel scales by 10)
+            var ramp = new ImageRWslices24(5, 3, 3, 0.5, 1, 2);
+            for (int z = 0; z < 3; z++)
+                for (int y = 0; y < 3; y++)
+                    for (int x = 0; x < 5; x++)
+                        ramp.SetVoxel(x, y, z, 1 + 2 * x + 3 * y + 5 * z);
+            Assert.Equal(Math.Sqrt(80 * 80 + 60 * 60 + 50 * 50), ramp.gradientMag(new DoublePoint3D(2, 1, 1)), 6);
+            Assert.Equal(0, ramp[1f, 1f, 5f]);   // outside the volume
         }
 
         [Fact]

@@ -686,7 +686,7 @@ namespace ImageClasses.Filters
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma));
 					break;
 				case 1:
-					kernel[i] = (float)(-xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
+					kernel[i] = (float)(xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma * sigma * sigma));
 					break;
 				case 2:
@@ -723,7 +723,7 @@ namespace ImageClasses.Filters
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma));
 					break;
 				case 1:
-					kernel[i] = (float)(-xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
+					kernel[i] = (float)(xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma * sigma * sigma));
 					break;
 				case 2:
@@ -763,7 +763,7 @@ namespace ImageClasses.Filters
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma));
 					break;
 				case 1:
-					kernel[i] = (float)(-xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
+					kernel[i] = (float)(xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma * sigma * sigma));
 					break;
 				case 2:
@@ -803,7 +803,7 @@ namespace ImageClasses.Filters
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma));
 					break;
 				case 1:
-					kernel[i] = (float)(-xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
+					kernel[i] = (float)(xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma * sigma * sigma));
 					break;
 				case 2:
@@ -847,7 +847,7 @@ namespace ImageClasses.Filters
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma));
 					break;
 				case 1:
-					kernel[i] = (float)(-xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
+					kernel[i] = (float)(xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma * sigma * sigma));
 					break;
 				case 2:
@@ -891,7 +891,7 @@ namespace ImageClasses.Filters
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma));
 					break;
 				case 1:
-					kernel[i] = (float)(-xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
+					kernel[i] = (float)(xm * Math.Exp(-xm * xm / (2.0 * sigma * sigma))
 						/ (Math.Sqrt(2.0 * Math.PI) * sigma * sigma * sigma));
 					break;
 				case 2:

@@ -2916,6 +2916,7 @@ public static  double[] HesseEigenvaluesClampCubic(this IImageVolume16bitSlices 
 		int j;
 		for (j = 1; j <= 20; j++)
 		{
+			if (fval == 0.0) break;
 			if (x+dx > mupper || x+dx < mlower || Math.Abs(2.0 * fval) > Math.Abs(del*d_dx_fval))
 			{	// use bisection
 				dx = (mupper - mlower) / 2.0;

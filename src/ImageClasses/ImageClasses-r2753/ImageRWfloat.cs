@@ -196,11 +196,11 @@ namespace ImageClasses
                 if (interpolationMode == InterpolationType.trilinear)
                 {
                     int ix1 = (int)x;
-                    int ix2 = ix1 + 1;
+                    int ix2 = Math.Min(ix1 + 1, NrOfVoxelsX - 1);
                     int iy1 = (int)y;
-                    int iy2 = iy1 + 1;
+                    int iy2 = Math.Min(iy1 + 1, NrOfVoxelsY - 1);
                     int iz1 = (int)z;
-                    int iz2 = iz1 + 1;
+                    int iz2 = Math.Min(iz1 + 1, NrOfVoxelsZ - 1);
 
                     float dx = x - ix1;
                     float dy = y - iy1;
@@ -210,7 +210,7 @@ namespace ImageClasses
                     float ndy = 1 - dy;
                     float ndz = 1 - dz;
 
-                    if (ix1 >= 0 && ix2 < NrOfVoxelsX && iy1 >= 0 && iy2 < NrOfVoxelsY && iz1 >= 0 && iz2 < NrOfVoxelsZ)
+                    if (ix1 >= 0 && ix1 < NrOfVoxelsX && iy1 >= 0 && iy1 < NrOfVoxelsY && iz1 >= 0 && iz1 < NrOfVoxelsZ)
                     {
                         val = (ndx * GetVoxel(ix1, iy1, iz1) + dx * GetVoxel(ix2, iy1, iz1)) * ndy * ndz
                             + (ndx * GetVoxel(ix1, iy2, iz1) + dx * GetVoxel(ix2, iy2, iz1)) * dy * ndz
@@ -603,7 +603,7 @@ namespace ImageClasses
                         k[i] = (float)(Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma));
                         break;
                     case 1:
-                        k[i] = (float)(-x * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
+                        k[i] = (float)(x * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
                         break;
                     case 2:
                         k[i] = (float)((x - sigma) * (x + sigma) * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma * sigma * sigma));
@@ -639,7 +639,7 @@ namespace ImageClasses
                         k[i] = (float)(Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma));
                         break;
                     case 1:
-                        k[i] = (float)(-x * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
+                        k[i] = (float)(x * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
                         break;
                     case 2:
                         k[i] = (float)((x - sigma) * (x + sigma) * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma * sigma * sigma));
@@ -675,7 +675,7 @@ namespace ImageClasses
                         k[i] = (float)(Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma));
                         break;
                     case 1:
-                        k[i] = (float)(-x * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
+                        k[i] = (float)(x * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
                         break;
                     case 2:
                         k[i] = (float)((x - sigma) * (x + sigma) * Math.Exp(-x * x / (2.0 * sigma * sigma)) / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma * sigma * sigma));
@@ -964,14 +964,14 @@ namespace ImageClasses
             tw.WriteLine("representation\tbyte_order\t1\t2");
             tw.WriteLine("representation\tSCIL_TYPE\tg3d");
             tw.WriteLine("sampling\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tscale\t1\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             tw.Close();
@@ -1046,14 +1046,14 @@ namespace ImageClasses
             tw.WriteLine("representation\tbyte_order\t1\t2");
             tw.WriteLine("representation\tSCIL_TYPE\tg3d");
             tw.WriteLine("sampling\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tscale\t1\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             tw.Close();
@@ -1115,14 +1115,14 @@ namespace ImageClasses
             tw.WriteLine("representation\tbyte_order\t1\t2");
             tw.WriteLine("representation\tSCIL_TYPE\tg3d");
             tw.WriteLine("sampling\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tscale\t1\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             tw.Close();
@@ -1183,14 +1183,14 @@ namespace ImageClasses
             tw.WriteLine("representation\tbyte_order\t1\t2");
             tw.WriteLine("representation\tSCIL_TYPE\tg3d");
             tw.WriteLine("sampling\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeZ.ToString()
-                + "\t" + voxSizeY.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tscale\t1\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeZ.ToString()
-                + "\t" + voxSizeY.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             tw.Close();
@@ -1209,7 +1209,7 @@ namespace ImageClasses
                     for (int x = 0; x < im.NrOfVoxelsX; x++)
                     {
                         val = im[z, y, x];
-                        if (val > imMax[0, y, x]) imMax[0, y, x] = val;
+                        if (z == 0 || val > imMax[0, y, x]) imMax[0, y, x] = val;
                     }
                 }
             }
@@ -1291,14 +1291,14 @@ namespace ImageClasses
             tw.WriteLine("representation\tbyte_order\t1\t2");
             tw.WriteLine("representation\tSCIL_TYPE\tg3d");
             tw.WriteLine("sampling\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tscale\t1\t"
-                + voxSizeX.ToString()
-                + "\t" + voxSizeY.ToString()
-                + "\t" + voxSizeZ.ToString()
+                + voxSizeX.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeY.ToString(ImageRW.culture_en_US)
+                + "\t" + voxSizeZ.ToString(ImageRW.culture_en_US)
                 );
             tw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             tw.Close();

@@ -245,11 +245,11 @@ namespace ImageClasses
                 {
                     // For optimized time performance, the calculation is programmed htmlInline with one very long line
                     x1 = (int)x;
-                    x2 = x1 + 1;
+                    x2 = Math.Min(x1 + 1, NrOfVoxelsX - 1);
                     y1 = (int)y;
-                    y2 = y1 + 1;
+                    y2 = Math.Min(y1 + 1, NrOfVoxelsY - 1);
                     z1 = (int)z;
-                    z2 = z1 + 1;
+                    z2 = Math.Min(z1 + 1, NrOfVoxelsZ - 1);
                     dx = x - x1;
                     dx_ = 1.0f - dx;
                     dy = y - y1;
@@ -257,7 +257,7 @@ namespace ImageClasses
                     dz = z - z1;
                     dz_ = 1.0f - dz;
 
-                    if (x1 >= 0 && x2 < NrOfVoxelsX && y1 >= 0 && y2 < NrOfVoxelsY && z1 >= 0 && z2 < NrOfVoxelsZ)
+                    if (x1 >= 0 && x1 < NrOfVoxelsX && y1 >= 0 && y1 < NrOfVoxelsY && z1 >= 0 && z1 < NrOfVoxelsZ)
                     {
                         val = ((dx_ * this.GetVoxel(x1, y1, z1) + dx * this.GetVoxel(x2, y1, z1)) * dy_ +
                             (dx_ * this.GetVoxel(x1, y2, z1) + dx * this.GetVoxel(x2, y2, z1)) * dy) * dz_ +
@@ -736,15 +736,15 @@ namespace ImageClasses
             textWriter.WriteLine("representation\tbyte_order\t1\t2");
             textWriter.WriteLine("representation\tSCIL_TYPE\tg3d");
             textWriter.WriteLine("parameter\tscale\t1\t"
-                + resX.ToString() + "\t"
-                + resY.ToString() + "\t"
-                + resZ.ToString());
+                + resX.ToString(culture_en_US) + "\t"
+                + resY.ToString(culture_en_US) + "\t"
+                + resZ.ToString(culture_en_US));
             textWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             Geometry.DoublePoint3D pip = ImagePositionPatient;
             textWriter.WriteLine("parameter\tImagePositionPatient\t1\t"
-                + pip.x.ToString("0.000") + "\t"
-                + pip.y.ToString("0.000") + "\t"
-                + pip.z.ToString("0.000"));
+                + pip.x.ToString("0.000", culture_en_US) + "\t"
+                + pip.y.ToString("0.000", culture_en_US) + "\t"
+                + pip.z.ToString("0.000", culture_en_US));
             textWriter.Close();
         }
 
@@ -815,15 +815,15 @@ namespace ImageClasses
             textWriter.WriteLine("representation\tbyte_order\t1\t2");
             textWriter.WriteLine("representation\tSCIL_TYPE\tg3d");
             textWriter.WriteLine("parameter\tscale\t1\t"
-                + resX.ToString() + "\t"
-                + resY.ToString() + "\t"
-                + resZ.ToString());
+                + resX.ToString(culture_en_US) + "\t"
+                + resY.ToString(culture_en_US) + "\t"
+                + resZ.ToString(culture_en_US));
             textWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             Geometry.DoublePoint3D pip = ImagePositionPatient;
             textWriter.WriteLine("parameter\tImagePositionPatient\t1\t"
-                + pip.x.ToString("0.000") + "\t"
-                + pip.y.ToString("0.000") + "\t"
-                + pip.z.ToString("0.000"));
+                + pip.x.ToString("0.000", culture_en_US) + "\t"
+                + pip.y.ToString("0.000", culture_en_US) + "\t"
+                + pip.z.ToString("0.000", culture_en_US));
             textWriter.Close();
         }
 
@@ -894,15 +894,15 @@ namespace ImageClasses
             textWriter.WriteLine("representation\tbyte_order\t1\t2");
             textWriter.WriteLine("representation\tSCIL_TYPE\tg3d");
             textWriter.WriteLine("parameter\tscale\t1\t"
-                + resX.ToString() + "\t"
-                + resZ.ToString() + "\t"
-                + resY.ToString());
+                + resX.ToString(culture_en_US) + "\t"
+                + resZ.ToString(culture_en_US) + "\t"
+                + resY.ToString(culture_en_US));
             textWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             Geometry.DoublePoint3D pip = ImagePositionPatient;
             textWriter.WriteLine("parameter\tImagePositionPatient\t1\t"
-                + pip.x.ToString("0.000") + "\t"
-                + pip.y.ToString("0.000") + "\t"
-                + pip.z.ToString("0.000"));
+                + pip.x.ToString("0.000", culture_en_US) + "\t"
+                + pip.y.ToString("0.000", culture_en_US) + "\t"
+                + pip.z.ToString("0.000", culture_en_US));
             textWriter.Close();
         }
 
@@ -973,15 +973,15 @@ namespace ImageClasses
             textWriter.WriteLine("representation\tbyte_order\t1\t2");
             textWriter.WriteLine("representation\tSCIL_TYPE\tg3d");
             textWriter.WriteLine("parameter\tscale\t1\t"
-                + resY.ToString() + "\t"
-                + resZ.ToString() + "\t"
-                + resX.ToString());
+                + resY.ToString(culture_en_US) + "\t"
+                + resZ.ToString(culture_en_US) + "\t"
+                + resX.ToString(culture_en_US));
             textWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             Geometry.DoublePoint3D pip = ImagePositionPatient;
             textWriter.WriteLine("parameter\tImagePositionPatient\t1\t"
-                + pip.x.ToString("0.000") + "\t"
-                + pip.y.ToString("0.000") + "\t"
-                + pip.z.ToString("0.000"));
+                + pip.x.ToString("0.000", culture_en_US) + "\t"
+                + pip.y.ToString("0.000", culture_en_US) + "\t"
+                + pip.z.ToString("0.000", culture_en_US));
             textWriter.Close();
         }
 
@@ -1052,15 +1052,15 @@ namespace ImageClasses
             textWriter.WriteLine("representation\tbyte_order\t1\t2");
             textWriter.WriteLine("representation\tSCIL_TYPE\tg3d");
             textWriter.WriteLine("parameter\tscale\t1\t"
-                + resY.ToString() + "\t"
-                + resZ.ToString() + "\t"
-                + resX.ToString());
+                + resY.ToString(culture_en_US) + "\t"
+                + resZ.ToString(culture_en_US) + "\t"
+                + resX.ToString(culture_en_US));
             textWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             Geometry.DoublePoint3D pip = ImagePositionPatient;
             textWriter.WriteLine("parameter\tImagePositionPatient\t1\t"
-                + pip.x.ToString("0.000") + "\t"
-                + pip.y.ToString("0.000") + "\t"
-                + pip.z.ToString("0.000"));
+                + pip.x.ToString("0.000", culture_en_US) + "\t"
+                + pip.y.ToString("0.000", culture_en_US) + "\t"
+                + pip.z.ToString("0.000", culture_en_US));
             textWriter.Close();
         }
 
@@ -1128,9 +1128,9 @@ namespace ImageClasses
             textWriter.WriteLine("representation\tcompression\tuncompressed");
             textWriter.WriteLine("representation\tSCIL_TYPE\tl3d");
             textWriter.WriteLine("parameter\tscale\t1\t"
-                + resX.ToString() + "\t"
-                + resY.ToString() + "\t"
-                + resZ.ToString());
+                + resX.ToString(culture_en_US) + "\t"
+                + resY.ToString(culture_en_US) + "\t"
+                + resZ.ToString(culture_en_US));
             textWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             textWriter.Close();
         }
