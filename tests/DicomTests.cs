@@ -64,6 +64,11 @@ namespace ImageClasses.Tests
             Assert.Equal("054Y", reader.patientAge);
             Assert.Equal("F", reader.patientSex);
             Assert.Equal("ACME CT", reader.manufactorer);
+            // the reader closes every file it has read
+            foreach (string name in Directory.GetFiles(dir))
+            {
+                new FileStream(name, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            }
         }
 
         [Fact]
@@ -157,6 +162,7 @@ namespace ImageClasses.Tests
                 Assert.Equal(-80, im.ImagePositionPatient.y);
                 Assert.Equal(10, im.ImagePositionPatient.z);
             }
+            underGermanCulture(() => Assert.Equal(100.5, ct.loadImage().ImagePositionPatient.x));
         }
     }
 }

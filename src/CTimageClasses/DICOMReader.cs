@@ -245,8 +245,10 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return "";
             }
+            reader.Close();
             string series;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.SERIES_INSTANCE_UID, out series);
@@ -272,8 +274,10 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return 0;
             }
+            reader.Close();
             double sliceLocation;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.SLICE_LOCATION, out sliceLocation);
@@ -402,6 +406,7 @@ namespace ImageClasses
                     (fi.Length > 50000000) ) 
                 {
                     indexSorter[i] = -1;
+                    location[i] = double.MinValue; // sorts behind all slices
                 }
                 else
                 {
@@ -433,7 +438,7 @@ namespace ImageClasses
                     indexSorter[j] = tmpInt;
                 }
             }
-            if (location.Length > 1)
+            if (n > 1)
             {
                 sliceSpacing = Math.Abs(location[1] - location[0]);
             }
@@ -509,8 +514,10 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return "";
             }
+            reader.Close();
             string patientName;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.PATIENTS_NAME, out patientName);
@@ -539,8 +546,10 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return "";
             }
+            reader.Close();
             string patientPosition;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.PATIENT_POSITION, out patientPosition);
@@ -565,6 +574,7 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return "";
             }
             reader.Close();

@@ -142,7 +142,7 @@ namespace ImageClasses
             string [] vals = imagePositionPatient.Split('\\');
             if (vals.Length == 3)
             {
-                ret = new DoublePoint3D(Convert.ToDouble(vals[0]), Convert.ToDouble(vals[1]), Convert.ToDouble(vals[2]));
+                ret = new DoublePoint3D(Convert.ToDouble(vals[0], ImageRW.culture_en_US), Convert.ToDouble(vals[1], ImageRW.culture_en_US), Convert.ToDouble(vals[2], ImageRW.culture_en_US));
             }
             //"In the Image Plane module, the x, y and z coordinates of the upper left corner of the 
             // image are given by element (0020, 0032) Image Position (Patient), which is a type 1 element (always required).

@@ -186,6 +186,7 @@ namespace ImageClasses
             // to speed up, we parse the meta data only:
             bool parseMetaDataOnly = true;
             parser.ParseStream(reader, false, false, parseMetaDataOnly);
+            reader.Close();
             string patientName;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.PATIENTS_NAME, out patientName);
@@ -210,8 +211,10 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return "";
             }
+            reader.Close();
             string series;
             MetaData dataSet = parser.DataSet;
             dataSet.Get(DicomDictionary.SERIES_INSTANCE_UID, out series);
@@ -236,6 +239,7 @@ namespace ImageClasses
             }
             catch
             {
+                reader.Close();
                 return "";
             }
             reader.Close();
