@@ -130,6 +130,9 @@ namespace ImageClasses.Tests
             gaussY.GradientGaussY(2, BoundaryType.reflected);
             Assert.Equal(2.51, gaussX[0, 8, 8], 2);
             Assert.Equal(2.51, gaussY[0, 8, 8], 2);
+            var gaussXY = make(17, 17, 1, (x, y, z) => 3 * x + 4 * y);
+            gaussXY.GradientGaussXY(2, BoundaryType.reflected);
+            Assert.Equal(gaussX[0, 8, 8] * 5 / 3, gaussXY[0, 8, 8], 3);   // length of the gradient (3, 4)
         }
 
         [Fact]
@@ -145,6 +148,12 @@ namespace ImageClasses.Tests
             smeared.smearOutLargeDistances(4.5f);
             for (int x = 0; x < 12; x++)
                 Assert.Equal(x < 9 ? 4.5f : hill[x], smeared[0, 0, x]);
+            // the 6 at x = 1 is reached twice; the 8 beside it is uphill and stays
+            float[] twice = { 20, 6, 8, 6, 5, 0 };
+            var smearedTwice = make(3, 2, 1, (x, y, z) => twice[3 * y + x]);
+            smearedTwice.smearOutLargeDistances(10);
+            Assert.Equal(8, smearedTwice[0, 0, 2]);
+            Assert.Equal(10, smearedTwice[0, 0, 1]);
 
             float[] peak = { 1, 2, 3, 2, 1 };
             var dist = make(5, 1, 1, (x, y, z) => peak[x]);
@@ -177,6 +186,7 @@ namespace ImageClasses.Tests
             im.WriteIdsImage(path("s"), 1000, 2f);
             Volumes.assertValues(new ImageRWslices16(path("s")), 3, 2, 2, (x, y, z) => (int)(2 * (1.5f * x + 10 * y + 100 * z) + 1000));
             Assert.Equal(0.6, new ImageRWslices16(path("s")).VoxelSizeY);
+            Assert.Equal(2 * im[1, 1, 2] + 1000, ImageRWfloat.readIdsImage(path("s.ics"))[1, 1, 2]);   // 16 bits
             im.WriteIdsImageScaleSliceWise(path("sw"));
             Assert.Equal(0.5, new ImageRWslices16(path("sw")).VoxelSizeX);
             make(1, 1, 2, (x, y, z) => z == 0 ? -600 : 20000).WriteIdsImage(path("c"), 0, 1f);
@@ -186,6 +196,7 @@ namespace ImageClasses.Tests
             Assert.Equal(im[1, 1, 2], ImageRWfloat.readIdsImage(path("f.ics"))[1, 1, 2]);
             Assert.Equal(0.6, ImageRWfloat.readIdsImage(path("f.ics")).VoxelSizeY);
             Assert.Equal(32, int.Parse(Array.Find(File.ReadAllLines(path("f.ics")), l => l.StartsWith("layout\tsizes")).Split('\t')[2]));
+            Assert.ThrowsAny<IOException>(() => im.WriteIdsImage(path("missing/f")));
 
             im.WriteIdsImageInvertedY(path("iy"), 0, 1f);
             Volumes.assertValues(new ImageRWslices16(path("iy")), 3, 2, 2, (x, y, z) => (int)(1.5f * x + 10 * (1 - y) + 100 * z));

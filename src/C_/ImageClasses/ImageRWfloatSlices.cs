@@ -288,7 +288,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (Exception exception)
             {
@@ -335,7 +334,7 @@ namespace ImageClasses
                 {
                     writeBinary = new System.IO.BinaryWriter(file.OpenWrite());
                 }
-                catch { return; }
+                catch { throw; }
 
                 if (this == null) return;
 
@@ -380,7 +379,7 @@ namespace ImageClasses
                 sw.WriteLine("representation\tformat\tfloat");
                 sw.WriteLine("representation\tsign\tunsigned");
                 sw.WriteLine("representation\tcompression\tuncompressed");
-                sw.WriteLine("representation\tbyte_order\t1\t2");
+                sw.WriteLine("representation\tbyte_order\t1\t2\t3\t4");
                 sw.WriteLine("representation\tSCIL_TYPE\tg3d");
                 sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(c) + "\t" + VoxelSizeY.ToString(c) + "\t" + VoxelSizeZ.ToString(c));
                 sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");

@@ -117,13 +117,14 @@ namespace ImageClasses
             TextReader tr = fi.OpenText();
             string inli;
             string[] W;
-            int nrVox0 = -1, nrVox1 = -1, nrVox2 = -1;
+            int nrVox0 = -1, nrVox1 = -1, nrVox2 = -1, bits = 32;
             while ((inli = tr.ReadLine()) != null)
             {
                 W = inli.Split('\t');
                 if (W[0] == "layout" && W[1] == "sizes")
                 {
                     //layout        sizes   16      520     520     177
+                    bits = Convert.ToInt32(W[2]);
                     nrVox0 = Convert.ToInt32(W[3]);
                     nrVox1 = Convert.ToInt32(W[4]);
                     nrVox2 = Convert.ToInt32(W[5]);
@@ -143,7 +144,7 @@ namespace ImageClasses
                 {
                     for (nx = 0; nx < nrVox0; nx++)
                     {
-                        im.sliceData32[nz][ny, nx] = r.ReadSingle();
+                        im.sliceData32[nz][ny, nx] = bits == 16 ? r.ReadUInt16() : r.ReadSingle();
                     }
                 }
             }
@@ -804,6 +805,7 @@ namespace ImageClasses
         public virtual void GradientGaussXY(double sigma, BoundaryType boundaryMode)
         {
             ImageRWfloat im = this;
+            ImageRWfloat imTemp = im.newImageLikeThis();
             Console.WriteLine("GradientGaussXY {0} {1} {2}  ", im.NrOfVoxelsX, im.NrOfVoxelsY, im.NrOfVoxelsZ);
             im.boundaryMode = boundaryMode;
             int derivative = 1;
@@ -811,8 +813,15 @@ namespace ImageClasses
             float[] kernelY = KernelY(im, sigma, GaussSupport, derivative);
             for (int z = 0; z < im.NrOfVoxelsZ; z++)
             {
-                convolveSliceX(z, im, im, kernelX);
+                convolveSliceX(z, im, imTemp, kernelX);
                 convolveSliceY(z, im, im, kernelY);
+                for (int y = 0; y < im.NrOfVoxelsY; y++)
+                {
+                    for (int x = 0; x < im.NrOfVoxelsX; x++)
+                    {
+                        im[z, y, x] = (float)Math.Sqrt(im[z, y, x] * im[z, y, x] + imTemp[z, y, x] * imTemp[z, y, x]);
+                    }
+                }
             }
             Console.WriteLine("GradientGaussXY ... done ");
         }
@@ -848,7 +857,7 @@ namespace ImageClasses
             ImageRWfloat imTemp = im.newImageLikeThis();
             Console.WriteLine("LaplaceGaussXY {0} {1} {2}  ", im.NrOfVoxelsX, im.NrOfVoxelsY, im.NrOfVoxelsZ);
             im.boundaryMode = boundaryMode;
-            int derivative = 2; GaussSupport = 4.0;
+            int derivative = 2; double GaussSupport = 4.0;
             float[] kernelX = KernelX(im, sigma, GaussSupport, derivative);
             float[] kernelY = KernelY(im, sigma, GaussSupport, derivative);
             for (int z = 0; z < im.NrOfVoxelsZ; z++)
@@ -871,7 +880,7 @@ namespace ImageClasses
             ImageRWfloat imTemp = im.newImageLikeThis();
             Console.WriteLine("LaplaceGaussXYZ {0} {1} {2}  ", im.NrOfVoxelsX, im.NrOfVoxelsY, im.NrOfVoxelsZ);
             im.boundaryMode = boundaryMode;
-            int derivative = 0; GaussSupport = 2.0;
+            int derivative = 0; double GaussSupport = 2.0;
             double innerSigmaFact = 1.6;
             float[] kernelX = KernelX(im, sigma / innerSigmaFact, GaussSupport, derivative);
             float[] kernelY = KernelY(im, sigma / innerSigmaFact, GaussSupport, derivative);
@@ -919,7 +928,7 @@ namespace ImageClasses
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -987,7 +996,7 @@ namespace ImageClasses
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1016,7 +1025,7 @@ namespace ImageClasses
                     }
                 }
                 min = 0f;
-                scale = 1000.0f / max;
+                scale = max > 0.0f ? 1000.0f / max : 0.0f;
                 for (y = 0; y < nrVoxY; y++)
                 {
                     for (x = 0; x < nrVoxX; x++)
@@ -1070,7 +1079,7 @@ namespace ImageClasses
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1138,7 +1147,7 @@ namespace ImageClasses
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1235,13 +1244,14 @@ namespace ImageClasses
             }
             Console.Write("float minVal " + minVal + "   ");
             Console.WriteLine("float maxVal " + maxVal);
-            float scale = (float)(1000.0f / maxVal);
+            float scale = maxVal > 0.0f ? (float)(1000.0f / maxVal) : 0.0f;
             WriteIdsImage(fileName, 0, scale);
         }
 
         public virtual void WriteIdsImageFloat(string fileName)
         {
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName + ".ids");
+            if (fi.Exists) fi.Delete();
             System.IO.BinaryWriter sw;
             try
             {
@@ -1249,7 +1259,7 @@ namespace ImageClasses
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1288,7 +1298,7 @@ namespace ImageClasses
                 );
             tw.WriteLine("representation\tformat\tfloat");
             tw.WriteLine("representation\tcompression\tuncompressed");
-            tw.WriteLine("representation\tbyte_order\t1\t2");
+            tw.WriteLine("representation\tbyte_order\t1\t2\t3\t4");
             tw.WriteLine("representation\tSCIL_TYPE\tg3d");
             tw.WriteLine("sampling\t"
                 + voxSizeX.ToString(ImageRW.culture_en_US)
@@ -1977,6 +1987,7 @@ namespace ImageClasses
 								nOfHistackElements--;
 								curPnt = histack[nOfHistackElements];
     							curVal = im [curPnt];
+								if (curVal == thresh) continue; // pushed twice and already visited
 								im [curPnt] = thresh; // set to thresh to avoid multiple visits;
 								countOfRemoved ++;
 								for (i = Math.Max (0, curPnt.z - 1); i <= Math.Min (curPnt.z + 1, nrVoxZ); i++) {
