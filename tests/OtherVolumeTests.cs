@@ -43,6 +43,9 @@ namespace ImageClasses.Tests
                 im.interpolationMode = mode;
                 Assert.Equal(60, im[0.0, 1.0, 2.5]);
             }
+            var edge = Volumes.make8(5, 4, 4, (x, y, z) => x < 2 ? 0 : 255);
+            edge.interpolationMode = InterpolationType.Catmull_Rom;
+            Assert.Equal(255, edge[1.0, 1.0, 2.5]);   // the overshoot above 255 stays bright
             im.interpolationMode = InterpolationType.nearestNeighbor;
             Assert.Equal(70, im[0.0, 1.0, 2.6]);
             Assert.Equal(0, im[0.0, 1.0, 7.0]);
@@ -148,6 +151,8 @@ namespace ImageClasses.Tests
                         Assert.Equal(m[z, y, x] != 0, back[z, y, x] != 0);
             back.Clear();
             Assert.Equal(0u, back[0, 1, 33]);
+            Assert.ThrowsAny<IOException>(() => m.WriteIdsImage1bit(path("missing/mask")));
+            Assert.False(new ImageRWslices1(40, -1, 2, 0.5, 0.5, 1).HasVoxelData);
         }
 
         [Fact]

@@ -91,12 +91,14 @@ namespace ImageClasses
                 {
                     Console.WriteLine("DEFINITELY out of memory" + exs2.Message);
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
+                    sliceData1 = null;
                     return;
                 }
             }
             catch (Exception exception)
             {
                 Console.WriteLine("probably not enough memory" + exception.Message);
+                sliceData1 = null;
             }
         }
 
@@ -189,7 +191,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (Exception exception)
             {
@@ -238,7 +239,7 @@ namespace ImageClasses
             {
                 writeBinary = new System.IO.BinaryWriter(file.OpenWrite());
             }
-            catch { return; }
+            catch { throw; }
 
             if (this == null) return;
 

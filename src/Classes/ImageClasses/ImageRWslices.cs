@@ -190,7 +190,7 @@ namespace ImageClasses
 
             FileInfo fid = new FileInfo(fileName + ".ids");
             long voxelCount = (long)NrOfVoxelsX * NrOfVoxelsY * NrOfVoxelsZ;
-            if (NrOfVoxelsX < 0 || NrOfVoxelsY < 0 || NrOfVoxelsZ < 0 || fid.Length < voxelCount || icsH.ComType == ICSHeader.CompressionType.GZIP)
+            if (NrOfVoxelsX < 0 || NrOfVoxelsY < 0 || NrOfVoxelsZ < 0 || !fid.Exists || fid.Length < voxelCount || icsH.ComType == ICSHeader.CompressionType.GZIP)
                 return;
 
             try
@@ -222,7 +222,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (Exception e)
             {
@@ -402,13 +401,14 @@ namespace ImageClasses
                 {
                     Console.WriteLine("DEFINITELY out of memory" + oome2.Message);
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
+                    br.Close();
                     return;
                 }
-                return;
             }
             catch (Exception e)
             {
                 Console.WriteLine("probably not enough memory" + e.Message);
+                br.Close();
                 return;
             }
 
@@ -570,7 +570,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (Exception e)
             {
@@ -826,7 +825,7 @@ namespace ImageClasses
                         result = tricubicInterpolator.getValue(sample4, xd - sp.x, yd - sp.y, zd - sp.z);
                     else result = triCatmullRomInterpolator.getValue(sample4, xd - sp.x, yd - sp.y, zd - sp.z);
 
-                    return (byte)Math.Max(0.0, Math.Round(result));
+                    return (byte)Math.Min(255.0, Math.Max(0.0, Math.Round(result)));
                 }
 
                 else if (interpolationMode == InterpolationType.Franz_quadratic_cubic || interpolationMode == InterpolationType.triquadratic)
@@ -878,7 +877,7 @@ namespace ImageClasses
                         result = triFranzQuadraticCubicInterpolator.getValue(sample3, xd - sp.x, yd - sp.y, zd - sp.z);
                     else
                         result = triQuadraticInterpolator.getValue(sample3, xd - sp.x, yd - sp.y, zd - sp.z);
-                    return (byte)Math.Max(0.0, Math.Round(result));
+                    return (byte)Math.Min(255.0, Math.Max(0.0, Math.Round(result)));
                 }
                 else
                 {
@@ -943,7 +942,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             int width = NrOfVoxelsX;
@@ -1021,7 +1020,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             int width = NrOfVoxelsX;
@@ -1119,7 +1118,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             int width = NrOfVoxelsX;
@@ -1195,7 +1194,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             int type = 6;
