@@ -113,6 +113,7 @@ namespace ImageClasses.Tests
             var original = filter.getOriginalSlice();
             Assert.Equal(150, original[0, 4, 7]);
             Assert.Equal(100, original[0, 0, 0]);
+            Assert.Equal(150, result[0, 0, 0]);   // the result slice keeps the filtered values
 
             filter.filterDominantModeCoronal(twoLevels(16), 1, 50, 300, 8, 1);
             Assert.Equal(150, filter.getResultVal(new IntPoint3D(0, 1, 0)));

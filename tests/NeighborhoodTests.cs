@@ -125,7 +125,7 @@ namespace ImageClasses.Tests
 
             var shellIm = new ImageRWslices8(7, 7, 7, 1, 1, 1);
             List<IntPoint3D> shell = new NeighborhoodIterator42(shellIm).fillSphereGiveShellList(shellIm, new IntPoint3D(3, 3, 3), 1.5, 6);
-            Assert.Equal(18, shell.Count);   // all but the centre, which is labelled too
+            Assert.Equal(19, shell.Count);   // the centre too: the radius is less than a voxel diagonal
             Assert.Equal(6, shellIm[3, 3, 3]);
 
             var sphereIm = new ImageRWslices8(4, 4, 4, 1, 1, 1);

@@ -245,8 +245,13 @@ namespace ImageClasses.Tests
             var step = Volumes.make16(6, 3, 3, (x, y, z) => x < 3 ? 0 : 400);
             step.smoothBinomial3ParallelX();
             Assert.Equal(100, step[1, 1, 2]);
-            Assert.True(step[1, 1, 3] > 100 && step[1, 1, 3] < 400);
+            Assert.Equal(300, step[1, 1, 3]);   // (1 2 1) / 4 of the unsmoothed neighbours
+            Assert.Equal(400, step[1, 1, 4]);
             Assert.Equal(0, step[1, 1, 0]);
+            // weights 1 1 4 6 4 6 4 1 1 over 28: a spike spreads alike to both sides
+            var spike = Volumes.make16(11, 1, 1, (x, y, z) => x == 5 ? 2800 : 0);
+            spike.smoothBinomial5ParallelX();
+            Assert.Equal(new[] { 600, 400, 600 }, new int[] { spike[0, 0, 4], spike[0, 0, 5], spike[0, 0, 6] });
         }
 
 
@@ -313,6 +318,7 @@ namespace ImageClasses.Tests
 
             var mask = Volumes.make16(3, 4, 2, (x, y, z) => y == 1 || y == 3 ? 1 : 0);
             Assert.Equal(300, im.MIPmaskedCoronal(mask)[0, 1, 0]);
+            Assert.Equal(512, im.MIPmaskedCoronal(null)[0, 1, 2]);   // no mask: every voxel above 0
             Assert.Equal(512, im.MIPmaskedSagittal(Volumes.make16(3, 4, 2, (x, y, z) => x == 2 ? 1 : 0))[0, 1, 2]);
             Assert.Equal(4, im.MIPmaskedSagittal(null).NrOfVoxelsX);
             var vessels = Volumes.make16(3, 4, 2, (x, y, z) => y == 2 ? 500 : 0);
@@ -432,6 +438,9 @@ namespace ImageClasses.Tests
             Assert.Equal(1, dilated[3, 3, 1]);
             Assert.Equal(1, dilated[3, 3, 4]);
             Assert.Equal(0, dilated[1, 1, 1]);
+            ImageRWslices8 border = ImageVolumeUtilities.dilateImageXYZ(Volumes.make8(5, 5, 5, (x, y, z) => x == 0 ? 1 : 0));
+            Assert.Equal(1, border[2, 2, 0]);   // the foreground on the border stays
+            Assert.Equal(1, border[2, 2, 1]);
 
             var xy = Volumes.make8(7, 7, 3, (x, y, z) => x >= 2 && x <= 4 && y >= 2 && y <= 4 ? 1 : 0);
             ImageVolumeUtilities.erodeImageXY(xy);

@@ -77,8 +77,8 @@ public static partial class ImageVolumeUtilities {
         if (image is ImageRW && subImXY is ImageRW) {
             (subImXY as ImageRW).origin = new IntPoint3D((image as ImageRW).origin.x/step,
                 (image as ImageRW).origin.y/step, (image as ImageRW).origin.z);
-            (subImXY as ImageRW).originMM = new DoublePoint3D((image as ImageRW).originMM.x/step,
-                (image as ImageRW).originMM.y/step, (image as ImageRW).originMM.z);
+            (subImXY as ImageRW).originMM = new DoublePoint3D((image as ImageRW).originMM.x,
+                (image as ImageRW).originMM.y, (image as ImageRW).originMM.z);
         }
 
         if (zdim > 100) {
@@ -1263,15 +1263,17 @@ public static partial class ImageVolumeUtilities {
             // should be double[,] with even and odd columns
             Console.WriteLine("smoothBinomial5ParallelX");
             Parallel.For(0, zdim, z => {
+            ushort[,] smoothed = new ushort[ydim, xdim]; // the neighbours are read unsmoothed
             for (int y=0; y<ydim; y++) {
                 for (int x=0; x<xdim; x++) {
                     int sum = 4*im[z,y,x]+6*im[z,y,Math.Max(0,x-1)]+4*im[z,y,Math.Max(0,x-2)];
                     sum += im[z,y,Math.Max(0,x-3)]+im[z,y,Math.Max(0,x-4)];
                     sum+=6*im[z,y,Math.Min(xdim-1,x+1)]+4*im[z,y,Math.Min(xdim-1,x+2)];
                     sum+=im[z,y,Math.Min(xdim-1,x+3)]+im[z,y,Math.Min(xdim-1,x+4)];
-                    im[z,y,x] = Mconvert.toUshort(sum/28.0);
+                    smoothed[y,x] = Mconvert.toUshort(sum/28.0);
                 }
             }
+            Array.Copy(smoothed, im.GetSlice(z), smoothed.Length);
             });
             if (zdim >= 100) {
                 System.Console.WriteLine ("smoothBinomial5ParallelX ... done ");
@@ -1286,25 +1288,29 @@ public static partial class ImageVolumeUtilities {
             // should be double[,] with even and odd columns
             Console.WriteLine("smoothBinomial5ParallelXY");
             Parallel.For(0, zdim, z => {
+            ushort[,] smoothed = new ushort[ydim, xdim]; // the neighbours are read unsmoothed
             for (int y=0; y<ydim; y++) {
                 for (int x=0; x<xdim; x++) {
                     int sum = 4*im[z,y,x]+6*im[z,y,Math.Max(0,x-1)]+4*im[z,y,Math.Max(0,x-2)];
                     sum += im[z,y,Math.Max(0,x-3)]+im[z,y,Math.Max(0,x-4)];
                     sum+=6*im[z,y,Math.Min(xdim-1,x+1)]+4*im[z,y,Math.Min(xdim-1,x+2)];
                     sum+=im[z,y,Math.Min(xdim-1,x+3)]+im[z,y,Math.Min(xdim-1,x+4)];
-                    im[z,y,x] = Mconvert.toUshort(sum/28.0);
+                    smoothed[y,x] = Mconvert.toUshort(sum/28.0);
                 }
             }
+            Array.Copy(smoothed, im.GetSlice(z), smoothed.Length);
             
+            smoothed = new ushort[ydim, xdim];
             for (int y=0; y<ydim; y++) {
                 for (int x=0; x<xdim; x++) {
                     int sum = 4*im[z,y,x]+6*im[z,Math.Max(0,y-1),x]+4*im[z, Math.Max(0,y-2),x];
                     sum += im[z,Math.Max(0,y-3),x]+im[z,Math.Max(0,y-4),x];
                     sum+=6*im[z,Math.Min(ydim-1,y+1),x]+4*im[z,Math.Min(ydim-1,y+2),x];
                     sum+=im[z,Math.Min(ydim-1,y+3),x]+im[z,Math.Min(ydim-1,y+4),x];
-                    im[z,y,x] = Mconvert.toUshort(sum/28.0);
+                    smoothed[y,x] = Mconvert.toUshort(sum/28.0);
                 }
             }
+            Array.Copy(smoothed, im.GetSlice(z), smoothed.Length);
             });
             
             if (zdim >= 100) {
@@ -1323,13 +1329,19 @@ public static partial class ImageVolumeUtilities {
             // or slices alternating
             Console.WriteLine("smoothBinomial5ParallelZ");
             Parallel.For(0, ydim, y => {
+                ushort[,] smoothed = new ushort[zdim, xdim]; // the neighbours are read unsmoothed
                 for (int z=0; z<zdim; z++) {
                     for (int x=0; x<xdim; x++) {
                         int sum = 4*im[z,y,x]+6*im[Math.Max(0,z-1),y,x]+4*im[Math.Max(0,z-2),y,x];
                         sum += im[Math.Max(0,z-3),y,x]+im[Math.Max(0,z-4),y,x];
                         sum+=6*im[Math.Min(zdim-1,z+1),y,x]+4*im[Math.Min(zdim-1,z+2),y,x];
                         sum+=im[Math.Min(zdim-1,z+3),y,x]+im[Math.Min(zdim-1,z+4),y,x];
-                        im[z,y,x] = Mconvert.toUshort(sum/28.0);
+                        smoothed[z,x] = Mconvert.toUshort(sum/28.0);
+                    }
+                }
+                for (int z=0; z<zdim; z++) {
+                    for (int x=0; x<xdim; x++) {
+                        im[z,y,x] = smoothed[z,x];
                     }
                 }
             });
@@ -1354,12 +1366,14 @@ public static partial class ImageVolumeUtilities {
             // should be double[,] with even and odd columns
             Console.WriteLine("smoothBinomial3ParallelX");
             Parallel.For(0, zdim, z => {
+            ushort[,] smoothed = new ushort[ydim, xdim]; // the neighbours are read unsmoothed
             for (int y=0; y<ydim; y++) {
                 for (int x=0; x<xdim; x++) {
                     int sum = 2*im[z,y,x]+im[z,y,Math.Max(0,x-1)]+im[z,y,Math.Min(xdim-1,x+1)];
-                    im[z,y,x] = Mconvert.toUshort(sum/4.0);
+                    smoothed[y,x] = Mconvert.toUshort(sum/4.0);
                 }
             }
+            Array.Copy(smoothed, im.GetSlice(z), smoothed.Length);
             });
             if (zdim >= 100) {
                 System.Console.WriteLine ("smoothBinomial5ParallelX ... done ");
@@ -1376,19 +1390,23 @@ public static partial class ImageVolumeUtilities {
 
             Console.WriteLine("smoothBinomial3ParallelXY");
             Parallel.For(0, zdim, z => {
+            ushort[,] smoothed = new ushort[ydim, xdim]; // the neighbours are read unsmoothed
             for (int y=0; y<ydim; y++) {
                 for (int x=0; x<xdim; x++) {
                     int sum = 2*im[z,y,x]+im[z,y,Math.Max(0,x-1)]+im[z,y,Math.Min(xdim-1,x+1)];
-                    im[z,y,x] = Mconvert.toUshort(sum/4.0);
+                    smoothed[y,x] = Mconvert.toUshort(sum/4.0);
                 }
             }
+            Array.Copy(smoothed, im.GetSlice(z), smoothed.Length);
             
+            smoothed = new ushort[ydim, xdim];
             for (int x=0; x<xdim; x++) {
                 for (int y=0; y<ydim; y++) {
                     int sum = 2*im[z,y,x]+im[z,Math.Max(0,y-1),x]+im[z, Math.Min(ydim-1,y+1),x];
-                    im[z,y,x] = Mconvert.toUshort(sum/4.0);
+                    smoothed[y,x] = Mconvert.toUshort(sum/4.0);
                 }
             }
+            Array.Copy(smoothed, im.GetSlice(z), smoothed.Length);
             });
             if (zdim >= 100) {
                 System.Console.WriteLine ("smoothBinomial3ParallelXY ... done ");
@@ -1438,10 +1456,16 @@ public static partial class ImageVolumeUtilities {
             // or slices alternating
             Console.WriteLine("smoothBinomial3ParallelZ");
             Parallel.For(0, ydim, y => {
+                ushort[,] smoothed = new ushort[zdim, xdim]; // the neighbours are read unsmoothed
                 for (int z=0; z<zdim; z++) {
                     for (int x=0; x<xdim; x++) {
                         int sum = 2*im[z,y,x]+im[Math.Max(0,z-1),y,x]+im[Math.Min(zdim-1,z+1),y,x];
-                        im[z,y,x] = Mconvert.toUshort(sum/4.0);
+                        smoothed[z,x] = Mconvert.toUshort(sum/4.0);
+                    }
+                }
+                for (int z=0; z<zdim; z++) {
+                    for (int x=0; x<xdim; x++) {
+                        im[z,y,x] = smoothed[z,x];
                     }
                 }
             });
@@ -1574,7 +1598,7 @@ public static partial class ImageVolumeUtilities {
             for (int x=0; x<xdim; x++) {
                 int maxVal = 0;
                 for (int y=0; y<ydim; y++) {
-                    if (labelIm[z,y,x] == 1) { // foreground
+                    if (labelIm[z,y,x] > 0) { // foreground
                         if (im[z,y,x] > maxVal)
                         {
                             maxVal = im[z,y,x];
@@ -3188,8 +3212,7 @@ public static  double[] HesseEigenvaluesClampCubic(this IImageVolume16bitSlices 
             }    
         }
         public static ImageRWslices8 dilateImageXYZ(IImageVolume8bitSlices image) {
-            ImageRWslices8 tmpIm = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY,
-                image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
+            ImageRWslices8 tmpIm = (ImageRWslices8) image.Copy(); // the border voxels keep their values
             for (int z = 1; z < image.NrOfVoxelsZ -1; z++) {
                 for (int y = 1; y < image.NrOfVoxelsY -1; y++) {
                     for (int x= 1; x < image.NrOfVoxelsX-1; x++) {

@@ -240,7 +240,7 @@ namespace ImageClasses
 				labelIm.VoxelSizeZ*labelIm.VoxelSizeZ
 				);
 			double radius2 = radius*radius;
-			double innerRadius = (radius-shell)*(radius-shell);
+			double innerRadius = radius > shell ? (radius-shell)*(radius-shell) : 0;
 			for(int z=Math.Max(0,p.z - lengthZ);z<=Math.Min(labelIm.NrOfVoxelsZ-1,p.z + lengthZ);z++)
 			{
 				double dz = (z - p.z)*labelIm.VoxelSizeZ; dz *= dz;

@@ -10,6 +10,7 @@ namespace ImageClasses.Filters
         ImageRWfloat histImSub = null;
         ImageRWslices16 resultSliceSub = null;
         ImageRWslices16 resultSlice = null;
+        ImageRWslices16 originalSlice = null;
         int sliceNr;
         int axialMode;
         int minVal, maxVal, patchSize;
@@ -227,29 +228,29 @@ namespace ImageClasses.Filters
         {
             if (axialMode == (int)AxialMode.axial)
             {
-                if (resultSlice == null
-                    || resultSlice.NrOfVoxelsX != inIm.NrOfVoxelsX || resultSlice.NrOfVoxelsY != inIm.NrOfVoxelsY)
-                    resultSlice = new ImageRWslices16(inIm.NrOfVoxelsX, inIm.NrOfVoxelsY, 1,
+                if (originalSlice == null
+                    || originalSlice.NrOfVoxelsX != inIm.NrOfVoxelsX || originalSlice.NrOfVoxelsY != inIm.NrOfVoxelsY)
+                    originalSlice = new ImageRWslices16(inIm.NrOfVoxelsX, inIm.NrOfVoxelsY, 1,
                         inIm.VoxelSizeX, inIm.VoxelSizeY, 1.0);
                 for (int y = 0; y < inIm.NrOfVoxelsY; y++)
                     for (int x = 0; x < inIm.NrOfVoxelsX; x++)
-                        resultSlice[0, y, x] = inIm[sliceNr, y, x];
+                        originalSlice[0, y, x] = inIm[sliceNr, y, x];
             }
             else
                 if (axialMode == (int)AxialMode.coronal)
                 {
-                    if (resultSlice == null
-                        || resultSlice.NrOfVoxelsX != inIm.NrOfVoxelsX || resultSlice.NrOfVoxelsY != inIm.NrOfVoxelsZ)
-                        resultSlice = new ImageRWslices16(inIm.NrOfVoxelsX, inIm.NrOfVoxelsZ, 1,
+                    if (originalSlice == null
+                        || originalSlice.NrOfVoxelsX != inIm.NrOfVoxelsX || originalSlice.NrOfVoxelsY != inIm.NrOfVoxelsZ)
+                        originalSlice = new ImageRWslices16(inIm.NrOfVoxelsX, inIm.NrOfVoxelsZ, 1,
                             inIm.VoxelSizeX, inIm.VoxelSizeZ, 1.0);
                     for (int z = 0; z < inIm.NrOfVoxelsZ; z++)
                         for (int x = 0; x < inIm.NrOfVoxelsX; x++)
-                            resultSlice[0, z, x] = inIm[z, sliceNr, x];
+                            originalSlice[0, z, x] = inIm[z, sliceNr, x];
                 }
                 else   // sagittal
                 {
                 }
-            return resultSlice;
+            return originalSlice;
         }
 
     }

@@ -56,7 +56,7 @@ namespace ImageClasses
 
             //count how many right lung lobe label voxels each slice contains
             double maxNrLungLabels = 0;
-            int maxLabelImSlice = 0;
+            int maxLabelImSlice = -1;
 
             for(int x = 0; x < im.NrOfVoxelsX; x++)
             {
@@ -159,7 +159,7 @@ namespace ImageClasses
 
             //count how many label voxels each slice contains
             double maxNrMergedLungLabels = 0;
-            int maxLabelImSlice = 0;
+            int maxLabelImSlice = -1;
             double[] nrLabels = null;
             for (int y = 0; y < im.NrOfVoxelsY; y++)
             {
@@ -228,7 +228,7 @@ namespace ImageClasses
 
             //count how many left lung lobe label voxels each slice contains
             double maxNrLungLabels = 0;
-            int maxLabelImSlice = 0;
+            int maxLabelImSlice = -1;
 
             for (int x = 0; x < im.NrOfVoxelsX; x++)
             {
