@@ -226,6 +226,10 @@ namespace ImageClasses.Tests
                 Assert.Equal(100, im[0, 0, 2]);     // 0.004 * 25000
             }
             Assert.Null(ImageRWslices16.ImageFromFloat32subSampled(writeIcs("i", "layout\tsizes\t16\t1\t1\t1")));
+            writeBytes("g.ids", w => { w.Write(0.002f); w.Write(0.004f); });   // the second slice is missing
+            var g = ImageRWslices16.ImageFromFloat32subSampled(writeIcs("g", "layout\tsizes\t32\t2\t1\t2"));
+            Assert.Equal(100, g[0, 0, 1]);
+            Assert.Equal(0, g[1, 0, 0]);
         }
 
         [Fact]

@@ -85,12 +85,14 @@ namespace ImageClasses
                 {
                     Console.WriteLine("DEFINITELY out of memory" + e2.Message);
                     Console.WriteLine("ImageRWslices32 allocation OutOfMemoryException");
+                    sliceData32 = null;
                     return;
                 }
             }
             catch (Exception e)
             {
                 System.Console.WriteLine("probably not enough memory" + e.Message);
+                sliceData32 = null;
                 return;
             }
             this.NrOfVoxelsX = NrOfVoxelsX;
@@ -208,7 +210,7 @@ namespace ImageClasses
                 return;
 
             FileInfo rawFileInfo = new FileInfo(fileName + ".ids");
-            if (rawFileInfo.Exists && (double)sx * sy * sz * sizeof(Int32) > rawFileInfo.Length)
+            if (!rawFileInfo.Exists || (double)sx * sy * sz * sizeof(Int32) > rawFileInfo.Length)
             {
                 System.Console.WriteLine("image dimensions exceed size of data file " + rawFileInfo.Name);
                 return;
@@ -243,7 +245,6 @@ namespace ImageClasses
                     System.Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (Exception e)
             {

@@ -242,6 +242,7 @@ namespace ImageClasses
         {
           Console.WriteLine("DEFINITELY out of memory" + oo2.Message);
           Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
+          sliceData16 = null;
           return;
         }
 
@@ -249,6 +250,7 @@ namespace ImageClasses
       catch (Exception e)
       {
         Console.WriteLine("probably not enough memory" + e.Message);
+        sliceData16 = null;
         return;
       }
       this.NrOfVoxelsX = NrOfVoxelsX;
@@ -528,7 +530,6 @@ namespace ImageClasses
             Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
             return;
           }
-          return;
         }
         catch (Exception e)
         {
@@ -693,7 +694,6 @@ namespace ImageClasses
           Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
           return;
         }
-        return;
       }
       catch (Exception e)
       {
@@ -845,13 +845,14 @@ namespace ImageClasses
         {
           Console.WriteLine("DEFINITELY out of memory" + oo2.Message);
           Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
+          dr.Close();
           return null;
         }
-        return null;
       }
       catch (Exception e)
       {
         Console.WriteLine("probably not enough memory" + e.Message);
+        dr.Close();
         return null;
       }
       for (int k = 0; k < nSlices; k++)
@@ -1032,7 +1033,6 @@ namespace ImageClasses
           Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
           return null;
         }
-        return null;
       }
       catch (Exception e)
       {
@@ -1217,17 +1217,17 @@ namespace ImageClasses
 
         if (interpolationMode == InterpolationType.trilinear)
         {
-          int x0 = (int)x;
+          int x0 = (int)Math.Floor(x);
           if (x0 >= this.NrOfVoxelsX) return 0;
           int x1 = x0 + 1;
           if (x1 >= this.NrOfVoxelsX) x1 = NrOfVoxelsX - 1;
 
-          int y0 = (int)y;
+          int y0 = (int)Math.Floor(y);
           if (y0 >= this.NrOfVoxelsY) return 0;
           int y1 = y0 + 1;
           if (y1 >= this.NrOfVoxelsY) y1 = NrOfVoxelsY - 1;
 
-          int z0 = (int)z;
+          int z0 = (int)Math.Floor(z);
           if (z0 >= this.NrOfVoxelsZ) return 0;
           int z1 = z0 + 1;
           if (z1 >= this.NrOfVoxelsZ) z1 = NrOfVoxelsZ - 1;
@@ -1529,7 +1529,6 @@ namespace ImageClasses
           Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
           return null;
         }
-        return null;
       }
       catch (Exception e)
       {
@@ -1546,6 +1545,8 @@ namespace ImageClasses
       for (int s = 0; s < nrVal3; s++)
       {
         bb = brSliceData.ReadBytes(4 * xDim * yDim);
+        if (bb.Length < 4 * xDim * yDim)
+          break; // the data file ends early: the remaining slices stay 0
 
         ff = new float[xDim * yDim];
         unsafe
