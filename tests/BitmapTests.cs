@@ -32,7 +32,7 @@ namespace ImageClasses.Tests
             Assert.Equal(0, back[1, 2, 2]);
 
             var rgb = new ImageRWslices24(2, 2, 1, 1, 1, 1);
-            rgb.SetVoxel(1, 0, 0, 20);                 // 200 through GetVoxel
+            rgb.SetVoxel(1, 0, 0, 200);
             Bitmap fromRW = rgb.toBitmap(0, 100, 200);
             assertRgb(fromRW, 1, 0, 255, 255, 255);
             assertRgb(fromRW, 0, 0, 1, 1, 1);

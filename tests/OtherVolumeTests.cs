@@ -189,6 +189,9 @@ namespace ImageClasses.Tests
             Assert.Equal(new byte[] { 10, 20, 30 }, im.GetRGB(1.2, 0.6, 1.4));
             Assert.Equal(new byte[] { 200, 0, 5 }, im.GetRGB(1.7, 0.2, -0.3));
             Assert.Equal(new byte[] { 0, 0, 0 }, im.GetRGB(5.0, 0.0, 0.0));
+            im.SetVoxel(0, 1, 0, 0x1E140A);
+            Assert.Equal(0x1E140A, im.GetVoxel(0, 1, 0));   // the packed value comes back
+            Assert.Equal(new byte[] { 10, 20, 30 }, im.GetRGB(0, 1, 0));
             im.Clear();
             Assert.Equal(new byte[] { 0, 0, 0 }, im.GetRGB(1, 1, 1));
         }

@@ -123,7 +123,7 @@ namespace ImageClasses.Tests
                 for (int y = 0; y < 2; y++)
                     for (int x = 0; x < 3; x++)
                         rgb.SetVoxel(x, y, z, 1 + x + 3 * y + 6 * z);
-            Func<int, int, int, int> g = (x, y, z) => 10 * (1 + x + 3 * y + 6 * z); // GetVoxel scales by 10
+            Func<int, int, int, int> g = (x, y, z) => 1 + x + 3 * y + 6 * z;
 
             rgb.WriteIdsImage(path("w"));
             Volumes.assertValues(new ImageRWslices16(path("w")), 3, 2, 2, g);
@@ -146,6 +146,7 @@ namespace ImageClasses.Tests
             Assert.Equal(0.5, b.VoxelSizeX);
             Assert.Equal(g(2, 1, 0), b[0, 1, 2]);
             Assert.Equal(g(1, 0, 1), b[1, 0, 1]);
+            Assert.Contains("layout\tparameters\t4", File.ReadAllLines(path("b.ics")));   // bits, x, y and z
         }
 
         [Theory]
@@ -260,7 +261,7 @@ namespace ImageClasses.Tests
             for (int z = 0; z < 3; z++)
                 for (int y = 0; y < 3; y++)
                     for (int x = 0; x < 5; x++)
-                        im.SetVoxel(x, y, z, 10 + 2 * x);    // GetVoxel gives 100 + 20x
+                        im.SetVoxel(x, y, z, 100 + 20 * x);
             Assert.Equal(150, im[1.0, 1.0, 2.5]);
             im.interpolationMode = InterpolationType.nearestNeighbor;
             Assert.Equal(160, im[1.0, 1.0, 2.7]);
@@ -273,25 +274,25 @@ namespace ImageClasses.Tests
             Assert.Equal(0, im.GetLaplaceSimple(new IntPoint3D(2, 1, 1)));
             im.SetVoxel(2, 1, 1, 0);
             Assert.Equal((120 + 160 + 4 * 140) / 6, im.GetLaplaceSimple(2, 1, 1));
-            im.SetVoxel(2, 1, 1, 14);
+            im.SetVoxel(2, 1, 1, 140);
 
             var copy = im.Copy();
             Volumes.assertValues(copy, 5, 3, 3, (x, y, z) => 100 + 20 * x);
 
             // mean shift on a step: from 130 it takes the mean of the voxels within 40 (100 and 130)
-            int[] step = { 10, 10, 13, 20, 20 };
+            int[] step = { 100, 100, 130, 200, 200 };
             for (int z = 0; z < 3; z++)
                 for (int y = 0; y < 3; y++)
                     for (int x = 0; x < 5; x++)
                         im.SetVoxel(x, y, z, step[x]);
             Assert.Equal(115, im.meanShiftFilter26(new IntPoint3D(2, 1, 1), 80, 5));
 
-            // central differences next to the last row and slice of a ramp read as 10 + 20x + 30y + 50z (GetVoxel scales by 10)
+            // central differences next to the last row and slice of a ramp 10 + 20x + 30y + 50z
             var ramp = new ImageRWslices24(5, 3, 3, 0.5, 1, 2);
             for (int z = 0; z < 3; z++)
                 for (int y = 0; y < 3; y++)
                     for (int x = 0; x < 5; x++)
-                        ramp.SetVoxel(x, y, z, 1 + 2 * x + 3 * y + 5 * z);
+                        ramp.SetVoxel(x, y, z, 10 + 20 * x + 30 * y + 50 * z);
             Assert.Equal(Math.Sqrt(80 * 80 + 60 * 60 + 50 * 50), ramp.gradientMag(new DoublePoint3D(2, 1, 1)), 6);
             Assert.Equal(0, ramp[1f, 1f, 5f]);   // outside the volume
         }

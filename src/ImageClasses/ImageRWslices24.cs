@@ -46,12 +46,14 @@ namespace ImageClasses
                 {
                     Console.WriteLine("DEFINITELY out of memory" + e2.Message);
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
+                    sliceData24 = null;
                     return;
                 }
             }
             catch (Exception e)
             {
                 System.Console.WriteLine("probably not enough memory" + e.Message);
+                sliceData24 = null;
                 return;
             }
             this.NrOfVoxelsX = NrOfVoxelsX;
@@ -113,8 +115,8 @@ namespace ImageClasses
                 Int32 b0 = ((Int32)(sliceData24[z][y, x, 0]));
                 Int32 b1 = ((Int32)(sliceData24[z][y, x, 1])) << 8;
                 Int32 b2 = ((Int32)(sliceData24[z][y, x, 2])) << 16;
-                Int32 res = Math.Max(Math.Max(b0,b1),b2);
-                return (Int32)res *10;
+                Int32 res = b0 | b1 | b2;
+                return (Int32)res;
             }
             else
                 return 0;

@@ -40,7 +40,7 @@ namespace ImageClasses
                     sliceData[i] = new DoubleVector3D[NrOfVoxelsY, NrOfVoxelsX];
             }
             catch
-            { }
+            { throw; }
             for (int z = 0; z < NrOfVoxelsZ; ++z)
                 for (int y = 0; y < NrOfVoxelsY; ++y)
                     for (int x = 0; x < NrOfVoxelsX; ++x)
@@ -68,7 +68,7 @@ namespace ImageClasses
                     sliceData[i] = new DoubleVector3D[NrOfVoxelsY, NrOfVoxelsX];
             }
             catch
-            { }
+            { throw; }
         }
 
         public void SetVoxel(Int32 x, Int32 y, Int32 z, DoubleVector3D val)

@@ -682,7 +682,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             ImageRW im = this;
@@ -761,7 +761,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             ImageRW im = this;
@@ -840,7 +840,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             ImageRW im = this;
@@ -919,7 +919,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             ImageRW im = this;
@@ -998,7 +998,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             ImageRW im = this;
@@ -1077,7 +1077,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             ImageRW im = this;
@@ -1116,7 +1116,7 @@ namespace ImageClasses
             textWriter.WriteLine("\t");
             textWriter.WriteLine("ics_version\t1.0");
             textWriter.WriteLine("filename\tunknown");
-            textWriter.WriteLine("layout\tparameters\t3");
+            textWriter.WriteLine("layout\tparameters\t4");
             textWriter.WriteLine("layout\torder\tbits\tx\ty\tz");
             textWriter.WriteLine("layout\tsizes\t8\t"
                 + sizeX.ToString() + "\t"
