@@ -132,8 +132,6 @@ namespace ImageClasses
                 }
             }
             tr.Close();
-            int nrVoxX = nrVox0;
-            int nrVoxY = nrVox1;
             im = new ImageRWfloatSlices(nrVox0, nrVox1, nrVox2, 1.0, 1.0, 1.0);
             System.IO.FileInfo fid = new System.IO.FileInfo(Path.ChangeExtension(fileName, ".ids"));
             System.IO.BinaryReader r = new System.IO.BinaryReader(fid.OpenRead());
@@ -149,7 +147,6 @@ namespace ImageClasses
                 }
             }
             r.Close();
-            double scaleX = 1.0, scaleY = 1.0, scaleZ = 1.0;
             ICSHeader header = new ICSHeader(fileName);
             im.VoxelSizeX = header.VoxelSizeX;
             im.VoxelSizeY = header.VoxelSizeY;
@@ -315,7 +312,7 @@ namespace ImageClasses
                                 xc = image.NrOfVoxelsX - 1;
                             }
 
-                            h[x] += (float)image[z, y, xc] * kernel[k];
+                            h[x] += image[z, y, xc] * kernel[k];
                             xx++; k++;
                         }
                     }
@@ -922,14 +919,7 @@ namespace ImageClasses
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName + ".ids");
             if (fi.Exists) fi.Delete();
             System.IO.BinaryWriter sw;
-            try
-            {
-                sw = new System.IO.BinaryWriter(fi.OpenWrite());
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            sw = new System.IO.BinaryWriter(fi.OpenWrite());
             ImageRWfloat im = this;
             if (im == null) return;
             int nrVoxX = im.NrOfVoxelsX;
@@ -990,14 +980,7 @@ namespace ImageClasses
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName + ".ids");
             if (fi.Exists) fi.Delete();
             System.IO.BinaryWriter sw;
-            try
-            {
-                sw = new System.IO.BinaryWriter(fi.OpenWrite());
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            sw = new System.IO.BinaryWriter(fi.OpenWrite());
             ImageRWfloat im = this;
             if (im == null) return;
             int nrVoxX = im.NrOfVoxelsX;
@@ -1073,14 +1056,7 @@ namespace ImageClasses
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName + ".ids");
             if (fi.Exists) fi.Delete();
             System.IO.BinaryWriter sw;
-            try
-            {
-                sw = new System.IO.BinaryWriter(fi.OpenWrite());
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            sw = new System.IO.BinaryWriter(fi.OpenWrite());
             ImageRWfloat im = this;
             if (im == null) return;
             int nrVoxX = im.NrOfVoxelsX;
@@ -1141,14 +1117,7 @@ namespace ImageClasses
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName + ".ids");
             if (fi.Exists) fi.Delete();
             System.IO.BinaryWriter sw;
-            try
-            {
-                sw = new System.IO.BinaryWriter(fi.OpenWrite());
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            sw = new System.IO.BinaryWriter(fi.OpenWrite());
             ImageRWfloat im = this;
             if (im == null) return;
             int nrVoxX = im.NrOfVoxelsX;
@@ -1244,7 +1213,7 @@ namespace ImageClasses
             }
             Console.Write("float minVal " + minVal + "   ");
             Console.WriteLine("float maxVal " + maxVal);
-            float scale = maxVal > 0.0f ? (float)(1000.0f / maxVal) : 0.0f;
+            float scale = maxVal > 0.0f ? 1000.0f / maxVal : 0.0f;
             WriteIdsImage(fileName, 0, scale);
         }
 
@@ -1253,14 +1222,7 @@ namespace ImageClasses
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName + ".ids");
             if (fi.Exists) fi.Delete();
             System.IO.BinaryWriter sw;
-            try
-            {
-                sw = new System.IO.BinaryWriter(fi.OpenWrite());
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            sw = new System.IO.BinaryWriter(fi.OpenWrite());
             ImageRWfloat im = this;
             if (im == null) return;
             int nrVoxX = im.NrOfVoxelsX;

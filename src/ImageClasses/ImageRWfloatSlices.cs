@@ -160,7 +160,7 @@ namespace ImageClasses
                }
                else
                {
-                   val = (float)0;
+                   val = 0;
                }
            }
            return val;
@@ -330,11 +330,7 @@ namespace ImageClasses
             FileInfo file = new FileInfo(fileName + ".ids");
             if (file.Exists) file.Delete();
                 BinaryWriter writeBinary;
-                try
-                {
-                    writeBinary = new System.IO.BinaryWriter(file.OpenWrite());
-                }
-                catch { throw; }
+                writeBinary = new System.IO.BinaryWriter(file.OpenWrite());
 
                 if (this == null) return;
 
