@@ -235,11 +235,7 @@ namespace ImageClasses
             FileInfo file = new FileInfo(fileName + ".ids");
             if (file.Exists) file.Delete();
             BinaryWriter writeBinary;
-            try
-            {
-                writeBinary = new System.IO.BinaryWriter(file.OpenWrite());
-            }
-            catch { throw; }
+            writeBinary = new System.IO.BinaryWriter(file.OpenWrite());
 
             if (this == null) return;
 

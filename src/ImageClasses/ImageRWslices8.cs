@@ -590,7 +590,7 @@ namespace ImageClasses
                     {
                         for (int x = 0; x < dimx; x++)
                         {
-                            this.sliceData8[z][y, x] = (byte)Math.Max((byte)(0), br.ReadByte());
+                            this.sliceData8[z][y, x] = br.ReadByte();
                         }
                     }
                 }
@@ -664,7 +664,7 @@ namespace ImageClasses
                         {
                             for (int x = 0; x < NrOfVoxelsX; x++)
                             {
-                                sliceData8[z][y, x] = (byte)Math.Max((ushort)(0), (ushort)(buffer[x + y * NrOfVoxelsX]));
+                                sliceData8[z][y, x] = (byte)buffer[x + y * NrOfVoxelsX];
                             }
                         }
                     }
@@ -936,14 +936,7 @@ namespace ImageClasses
                 fi.Delete();
 
             BinaryWriter bw;
-            try
-            {
-                bw = new BinaryWriter(fi.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            bw = new BinaryWriter(fi.OpenWrite());
 
             int width = NrOfVoxelsX;
             int height = NrOfVoxelsY;
@@ -1014,14 +1007,7 @@ namespace ImageClasses
                 fi.Delete();
 
             BinaryWriter bw;
-            try
-            {
-                bw = new BinaryWriter(fi.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            bw = new BinaryWriter(fi.OpenWrite());
 
             int width = NrOfVoxelsX;
             int height = NrOfVoxelsY;
@@ -1112,14 +1098,7 @@ namespace ImageClasses
                 fi.Delete();
 
             BinaryWriter bw;
-            try
-            {
-                bw = new BinaryWriter(fi.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            bw = new BinaryWriter(fi.OpenWrite());
 
             int width = NrOfVoxelsX;
             int height = NrOfVoxelsY;
@@ -1188,14 +1167,7 @@ namespace ImageClasses
                 fi.Delete();
 
             BinaryWriter bw;
-            try
-            {
-                bw = new BinaryWriter(fi.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            bw = new BinaryWriter(fi.OpenWrite());
 
             int type = 6;
             bw.Write(type);
