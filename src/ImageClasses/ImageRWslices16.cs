@@ -328,19 +328,6 @@ namespace ImageClasses
     /// <param name="NrOfVoxelsZ">Number of slides</param>
     unsafe public ImageRWslices16(Bitmap bmp, int NrOfVoxelsZ)
     {
-      bbOffsetMM = new DoublePoint3D();
-      interpolationMode = InterpolationType.trilinear;
-      tricubicInterpolator = new TricubicInterpolator();
-      triCatmullRomInterpolator = new TriCatmullRomInterpolator();
-      triFranzQuadraticCubicInterpolator = new TriFranzQuadraticCubicInterpolator();
-      triQuadraticInterpolator = new TriQuadraticInterpolator();
-      samplePoint4 = new IntPoint3D(-1, -1, -1);
-      samplePoint3 = new IntPoint3D(-1, -1, -1);
-      boundaryMode = BoundaryType.reflected;
-      ImagePositionPatient = new DoublePoint3D();
-      NrOfVoxelsXValid = -1;
-      NrOfVoxelsYValid = -1;
-      NrOfVoxelsZValid = -1;
       NrOfVoxelsX = bmp.Width;
       NrOfVoxelsY = bmp.Height;
       this.NrOfVoxelsZ = NrOfVoxelsZ;
@@ -371,12 +358,12 @@ namespace ImageClasses
       var scan0 = (byte*)bmpLckd.Scan0;
       for (i = 0; i < bmpLckd.Height; ++i)
       {
-        byte* p = (byte*)(void*)((byte*)scan0 + i * bmpLckd.Stride);
+        byte* p = scan0 + i * bmpLckd.Stride;
         for (int j = 0; j < bmpLckd.Width; ++j)
         {
-          int b = (int)(*p);
-          int g = (int)(*(p + 1));
-          int r = (int)(*(p + 2));
+          int b = *p;
+          int g = *(p + 1);
+          int r = *(p + 2);
           sliceData16[z][i, j] = (ushort)((r + g + b) / 3);
           p = p + 3;
         }
@@ -1489,7 +1476,7 @@ namespace ImageClasses
       if (voxelSizeZ == 0.0)
         voxelSizeZ = 1.0;
 
-      int maxSlSize = DefaultHUoffset;
+      int maxSlSize = 1000;
       if (Math.Max(xDim, yDim) > maxSlSize)
         subSampleFactor = (int)Math.Ceiling((double)Math.Max(xDim, yDim) / (double)maxSlSize);
 
@@ -1581,7 +1568,7 @@ namespace ImageClasses
           {
             float fff2 = ff[yyy * xDim + xxx];
 
-            ii[s, yy3, xx3] = (int)(ushort)(int)Math.Min((double)UInt16.MaxValue, Math.Max(0.0, Math.Round(fff2 * distScale)));
+            ii[s, yy3, xx3] = (int)Math.Min(UInt16.MaxValue, Math.Max(0.0, Math.Round(fff2 * distScale)));
 
             xxx = xxx + subSampleFactor;
             xx3++;
@@ -2089,7 +2076,7 @@ namespace ImageClasses
       var scan0 = (byte*)bmpLckd.Scan0;
       for (int i = 0; i < bmpLckd.Height; ++i)
       {
-        byte* p = (byte*)(void*)((byte*)scan0 + i * bmpLckd.Stride);
+        byte* p = scan0 + i * bmpLckd.Stride;
         for (int j = 0; j < bmpLckd.Width; ++j)
         {
           int grayVal = 128 + (127 * (this[sliceNr, i, j] - level)) / (window / 2);

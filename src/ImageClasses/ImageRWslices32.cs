@@ -331,7 +331,7 @@ namespace ImageClasses
                     if (x2 >= this.NrOfVoxelsX) x2 = this.NrOfVoxelsX - 1;
 
                     Int32 y1 = (Int32)y;
-                    if (y1 >= this.NrOfVoxelsY) return 0; ;
+                    if (y1 >= this.NrOfVoxelsY) return 0;
                     Int32 y2 = y1 + 1;
                     if (y2 >= this.NrOfVoxelsY) y2 = this.NrOfVoxelsY - 1;
 
