@@ -31,16 +31,11 @@ namespace ImageClasses
             VoxelSizeY = img1.VoxelSizeY;
             VoxelSizeZ = img1.VoxelSizeZ;
 
-            try
-            {
-                int i;
-                // Allocate slice
-                sliceData = new DoubleVector3D[NrOfVoxelsZ][,];
-                for (i = 0; i < NrOfVoxelsZ; i++)
-                    sliceData[i] = new DoubleVector3D[NrOfVoxelsY, NrOfVoxelsX];
-            }
-            catch
-            { throw; }
+            int i;
+            // Allocate slice
+            sliceData = new DoubleVector3D[NrOfVoxelsZ][,];
+            for (i = 0; i < NrOfVoxelsZ; i++)
+                sliceData[i] = new DoubleVector3D[NrOfVoxelsY, NrOfVoxelsX];
             for (int z = 0; z < NrOfVoxelsZ; ++z)
                 for (int y = 0; y < NrOfVoxelsY; ++y)
                     for (int x = 0; x < NrOfVoxelsX; ++x)
@@ -59,16 +54,11 @@ namespace ImageClasses
             this.VoxelSizeY = VoxelSizeY;
             this.VoxelSizeZ = VoxelSizeZ;
 
-            try
-            {
-                int i;
-                // Allocate slice
-                sliceData = new DoubleVector3D[NrOfVoxelsZ][,];
-                for (i = 0; i < NrOfVoxelsZ; i++)
-                    sliceData[i] = new DoubleVector3D[NrOfVoxelsY, NrOfVoxelsX];
-            }
-            catch
-            { throw; }
+            int i;
+            // Allocate slice
+            sliceData = new DoubleVector3D[NrOfVoxelsZ][,];
+            for (i = 0; i < NrOfVoxelsZ; i++)
+                sliceData[i] = new DoubleVector3D[NrOfVoxelsY, NrOfVoxelsX];
         }
 
         public void SetVoxel(Int32 x, Int32 y, Int32 z, DoubleVector3D val)
