@@ -243,7 +243,7 @@ namespace ImageClasses
 
                 if (interpolationMode == InterpolationType.trilinear)
                 {
-                    // For optimized time performance, the calculation is programmed htmlInline with one very long line
+                    // For optimized time performance, the calculation is programmed inline with one very long line
                     x1 = (int)x;
                     x2 = Math.Min(x1 + 1, NrOfVoxelsX - 1);
                     y1 = (int)y;
@@ -292,7 +292,7 @@ namespace ImageClasses
 
                 if (interpolationMode == InterpolationType.trilinear)
                 {
-                    // For optimized time performance, the calculation is programmed htmlInline with one very long line
+                    // For optimized time performance, the calculation is programmed inline with one very long line
                     xInt1 = (int)x;
                     if (xInt1 >= this.NrOfVoxelsX)
                         return 0;
@@ -676,14 +676,7 @@ namespace ImageClasses
                 icsFile.Delete();
 
             BinaryWriter dataWriter;
-            try
-            {
-                dataWriter = new BinaryWriter(icsFile.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            dataWriter = new BinaryWriter(icsFile.OpenWrite());
 
             ImageRW im = this;
             if (im == null)
@@ -755,14 +748,7 @@ namespace ImageClasses
                 icsFile.Delete();
 
             BinaryWriter dataWriter;
-            try
-            {
-                dataWriter = new BinaryWriter(icsFile.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            dataWriter = new BinaryWriter(icsFile.OpenWrite());
 
             ImageRW im = this;
             if (im == null)
@@ -834,14 +820,7 @@ namespace ImageClasses
                 icsFile.Delete();
 
             BinaryWriter dataWriter;
-            try
-            {
-                dataWriter = new BinaryWriter(icsFile.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            dataWriter = new BinaryWriter(icsFile.OpenWrite());
 
             ImageRW im = this;
             if (im == null)
@@ -913,14 +892,7 @@ namespace ImageClasses
                 icsFile.Delete();
 
             BinaryWriter dataWriter;
-            try
-            {
-                dataWriter = new BinaryWriter(icsFile.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            dataWriter = new BinaryWriter(icsFile.OpenWrite());
 
             ImageRW im = this;
             if (im == null)
@@ -992,14 +964,7 @@ namespace ImageClasses
                 icsFile.Delete();
 
             BinaryWriter dataWriter;
-            try
-            {
-                dataWriter = new BinaryWriter(icsFile.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            dataWriter = new BinaryWriter(icsFile.OpenWrite());
 
             ImageRW im = this;
             if (im == null)
@@ -1071,14 +1036,7 @@ namespace ImageClasses
                 icsFile.Delete();
 
             BinaryWriter dataWriter;
-            try
-            {
-                dataWriter = new BinaryWriter(icsFile.OpenWrite());
-            }
-            catch
-            {
-                throw;
-            }
+            dataWriter = new BinaryWriter(icsFile.OpenWrite());
 
             ImageRW im = this;
             if (im == null)
@@ -1147,9 +1105,9 @@ namespace ImageClasses
         public virtual Interfaces.IImageVolume16bitSlices Copy()
         {
             Interfaces.IImageVolume16bitSlices result = ImageVolumeUtilities.newImageSlices16LikeThis(this);
-            for (int z = 0; z < Convert.ToInt32(NrOfVoxelsZ); ++z)
-                for (int y = 0; y < Convert.ToInt32(NrOfVoxelsY); ++y)
-                    for (int x = 0; x < Convert.ToInt32(NrOfVoxelsX); ++x)
+            for (int z = 0; z < NrOfVoxelsZ; ++z)
+                for (int y = 0; y < NrOfVoxelsY; ++y)
+                    for (int x = 0; x < NrOfVoxelsX; ++x)
                         result[z, y, x] = this[z, y, x];
             result.Intercept = this.Intercept;
             return result;

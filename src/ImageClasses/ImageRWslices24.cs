@@ -112,11 +112,11 @@ namespace ImageClasses
         {
             if (sliceData24 != null)
             {
-                Int32 b0 = ((Int32)(sliceData24[z][y, x, 0]));
-                Int32 b1 = ((Int32)(sliceData24[z][y, x, 1])) << 8;
-                Int32 b2 = ((Int32)(sliceData24[z][y, x, 2])) << 16;
+                Int32 b0 = sliceData24[z][y, x, 0];
+                Int32 b1 = sliceData24[z][y, x, 1] << 8;
+                Int32 b2 = sliceData24[z][y, x, 2] << 16;
                 Int32 res = b0 | b1 | b2;
-                return (Int32)res;
+                return res;
             }
             else
                 return 0;
