@@ -91,7 +91,7 @@ namespace ImageClasses
             Bitmap bmp = new Bitmap(sizeX, sizeZ);
             for (int k = 0; k < sizeZ; k++)
             {
-                double zPos_k = (double)k * ((double)vox_X / (double)vox_Z);
+                double zPos_k = k * (vox_X / vox_Z);
 
                 int k_left = ((int)Math.Floor(zPos_k));
                 int k_rght = Math.Min(im.NrOfVoxelsZ - 1, k_left + 1);
@@ -118,7 +118,7 @@ namespace ImageClasses
                     {
                         if ( (labelIm_left == 5 || labelIm_rght == 5 || labelIm_propX == 5) )
                         {
-                            greenInt = 255; val = (byte)Math.Min((byte)100, val);
+                            greenInt = 255; val = Math.Min((byte)100, val);
                             redInt = val;
                             blueInt = val;
                         }
@@ -128,7 +128,7 @@ namespace ImageClasses
                     {
                         if ((labelIm_left == 4 || labelIm_rght == 4 || labelIm_propX == 4 || labelIm_left == 6 || labelIm_rght == 6 || labelIm_propX == 6))
                         {
-                            redInt = 255; val = (byte)Math.Min((byte)100, val);
+                            redInt = 255; val = Math.Min((byte)100, val);
                             greenInt = val;
                             blueInt = val;
                         }
@@ -138,7 +138,7 @@ namespace ImageClasses
                     {
                         if ((labelIm_left == 4 || labelIm_rght == 4 || labelIm_propX == 4))
                         {
-                            blueInt = 255; val = (byte)Math.Min((byte)100, val);
+                            blueInt = 255; val = Math.Min((byte)100, val);
                             redInt = val;
                             greenInt = val;
                         }
@@ -340,7 +340,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_left > 1)
                             {
                                 blueInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         int k_pos_up = Math.Min(im.NrOfVoxelsY - 1, k_pos + 1);
@@ -352,7 +352,7 @@ namespace ImageClasses
                                 if (labelAtPos > 1 && k_pos_left > 1)
                                 {
                                     blueInt = 255;
-                                    val = (byte)Math.Min((byte)100, val);
+                                    val = Math.Min((byte)100, val);
                                 }
                             }
 
@@ -394,7 +394,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 blueInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (labelAtPos != labelAtPos_up)
@@ -402,7 +402,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_up > 1)
                             {
                                 blueInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         curColor = Color.FromArgb(255, val, val, blueInt);
@@ -428,7 +428,7 @@ namespace ImageClasses
             Bitmap bmp = new Bitmap(sizeX, sizeZ);
             for (int j = -(roiSize / 2); j <= (roiSize / 2); j++)
             {
-                double zPos_j = (double)zPos + (double)((double)j * (double)vox_X / (double)vox_Z);
+                double zPos_j = zPos + j * vox_X / vox_Z;
 
                 for (int k = -(roiSize / 2); k <= (roiSize / 2); k++)
                 {
@@ -468,7 +468,7 @@ namespace ImageClasses
             Bitmap bmp = new Bitmap(sizeX, sizeZ);
             for (int j = -(roiSize / 2); j <= (roiSize / 2); j++)
             {
-                double zPos_j = (double)zPos + (double)((double)j * (double)vox_X / (double)vox_Z);
+                double zPos_j = zPos + j * vox_X / vox_Z;
 
                 int k_left = ((int)Math.Floor(zPos_j));
                 int k_rght = Math.Min(im.NrOfVoxelsZ - 1, k_left + 1);
@@ -505,7 +505,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 blueInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (k_pos_up >= 0)
@@ -516,7 +516,7 @@ namespace ImageClasses
                                 if (labelAtPos > 1 && labelAtPos_up > 1)
                                 {
                                     blueInt = 255;
-                                    val = (byte)Math.Min((byte)100, val);
+                                    val = Math.Min((byte)100, val);
                                 }
                             }
 
@@ -544,7 +544,7 @@ namespace ImageClasses
             Bitmap bmp = new Bitmap(sizeX, sizeZ);
             for (int k = 0; k < sizeZ; k++)
             {
-                double zPos_k = (double)k * ((double)vox_Y / (double)vox_Z);
+                double zPos_k = k * (vox_Y / vox_Z);
 
                 int k_left = ((int)Math.Floor(zPos_k));
                 int k_rght = Math.Min(im.NrOfVoxelsZ - 1, k_left + 1);
@@ -572,7 +572,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 blueInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (labelAtPos != labelAtPos_up)
@@ -580,7 +580,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_up > 1)
                             {
                                 blueInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         curColor = Color.FromArgb(255, val, val, blueInt);
@@ -634,7 +634,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (labelAtPos != labelAtPos_up)
@@ -642,7 +642,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_up > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                     }
@@ -679,7 +679,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (labelAtPos != labelAtPos_up)
@@ -687,7 +687,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_up > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                     }
@@ -712,7 +712,7 @@ namespace ImageClasses
             Bitmap bmp = new Bitmap(sizeX, sizeZ);
             for (int j = -(roiSize / 2); j <= (roiSize / 2); j++)
             {
-                double zPos_j = (double)zPos + (double)((double)j * (double)vox_X / (double)vox_Z);
+                double zPos_j = zPos + j * vox_X / vox_Z;
 
                 int k_left = ((int)Math.Floor(zPos_j));
                 int k_rght = Math.Min(im.NrOfVoxelsZ - 1, k_left + 1);
@@ -747,7 +747,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (labelAtPos != labelAtPos_up)
@@ -755,7 +755,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_up > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                     }
@@ -780,7 +780,7 @@ namespace ImageClasses
             Bitmap bmp = new Bitmap(sizeX, sizeZ);
             for (int k = 0; k < sizeZ; k++)
             {
-                double zPos_k = (double)k * ((double)vox_Y / (double)vox_Z);
+                double zPos_k = k * (vox_Y / vox_Z);
 
                 int k_left = ((int)Math.Floor(zPos_k));
                 int k_rght = Math.Min(im.NrOfVoxelsZ - 1, k_left + 1);
@@ -806,7 +806,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_right > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                         if (labelAtPos != labelAtPos_up)
@@ -814,7 +814,7 @@ namespace ImageClasses
                             if (labelAtPos > 1 && labelAtPos_up > 1)
                             {
                                 greenInt = 255;
-                                val = (byte)Math.Min((byte)100, val);
+                                val = Math.Min((byte)100, val);
                             }
                         }
                     }
