@@ -160,7 +160,7 @@ namespace ImageClasses
 		{
 			if (nn > 0)
 			{
-				T min = (T)heap[1];
+				T min = heap[1];
 				swap(1, nn);
 				heap[nn] = default(T);
 				nn--;
