@@ -297,7 +297,6 @@ namespace ImageClasses
             List<List<FileInfo>> sortedLists = new List<List<FileInfo>>();
             List<string> modalities = new List<string>();
             List<string> seriesInstanceUIDS = new List<string>();
-            int indexer = 0;
 
             foreach (FileInfo fi in dicomFiles)
             {
@@ -327,7 +326,6 @@ namespace ImageClasses
                     modalities.Add(modality);
                     seriesInstanceUIDS.Add(series);
                 }
-                indexer++;
             }
             // sort series by modality: CT first
             for (int i = 1; i < modalities.Count; i++)
@@ -395,7 +393,6 @@ namespace ImageClasses
             // because we extract only the locations to improve speed      
             int i = 0;
             int n = 0;
-            double sum = 0;
             foreach (FileInfo fi in fileList)
             {
                 // filter out obviously improperly named files;
@@ -414,13 +411,8 @@ namespace ImageClasses
                     location[i] = curVal;
                     indexSorter[i] = i;
                     n++;
-                    sum += curVal;
                 }
                 i++;
-            }
-            if (n > 0)
-            {
-                sum /= n;
             }
 
             //optimized insertion sort; 
