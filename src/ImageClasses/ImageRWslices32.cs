@@ -126,7 +126,7 @@ namespace ImageClasses
             String line;
             String[] words;
 
-            Int32 thsx=-1, thsy=-1, thsz=-1;
+            Int32 sx=-1, sy=-1, sz=-1;
 
             while ((line = t.ReadLine()) != null)
             {
@@ -134,9 +134,9 @@ namespace ImageClasses
 
                 if (words[0] == "layout" && words[1] == "sizes")
                 {
-                    thsx = Convert.ToInt32(words[3]);
-                    thsy = Convert.ToInt32(words[4]);
-                    thsz = Convert.ToInt32(words[5]);
+                    sx = Convert.ToInt32(words[3]);
+                    sy = Convert.ToInt32(words[4]);
+                    sz = Convert.ToInt32(words[5]);
                     break;
                 }
             }
@@ -201,10 +201,6 @@ namespace ImageClasses
                 }
             }
             t.Close();
-
-            Int32 sx = thsx;
-            Int32 sy = thsy;
-            Int32 sz = thsz;
 
             if (sx < 0 || sy < 0 || sz < 0)
                 return;
