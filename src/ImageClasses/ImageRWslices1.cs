@@ -154,8 +154,6 @@ namespace ImageClasses
 
             int nrOfVoxelsX = sizeX;
             int nrOfVoxelsY = sizeY;
-            int nrOfVoxelsX2 = nrOfVoxelsX;
-            int nrOfVoxelsY2 = nrOfVoxelsY;
             int nrOfVoxelsZ = sizeZ;
 
             try
@@ -199,8 +197,8 @@ namespace ImageClasses
             }
 
 
-            NrOfVoxelsX = nrOfVoxelsX2;
-            NrOfVoxelsY = nrOfVoxelsY2;
+            NrOfVoxelsX = nrOfVoxelsX;
+            NrOfVoxelsY = nrOfVoxelsY;
             NrOfVoxelsZ = nrOfVoxelsZ;
 
             VoxelSizeX = scale_x;
